@@ -1,0 +1,65 @@
+/*
+ * Starts one RedisConsumerHandler per Redis queue when the host runs. GetMaps scans the entry
+ * assembly for MelnorenConsumer<>-based classes that carry RedisConsumerAttribute and groups them
+ * by attribute. The attribute compares by Queue, so every class naming the same queue lands in one
+ * group and receives each popped message.
+ */
+using System.Collections.Concurrent;
+using System.Reflection;
+using Melnoren.Apis.Messages.Redis.Attributes;
+using Melnoren.Apis.Messages.Redis.Handlers;
+
+namespace Melnoren.Apis.Messages.Redis.Services;
+
+#pragma warning disable CS0649
+internal class RedisConsumerBackgroundService : BackgroundService
+{
+    private readonly IServiceProvider _provider;
+    private readonly ConcurrentDictionary<RedisConsumerAttribute, RedisConsumerHandler> _runtimes;
+
+    public RedisConsumerBackgroundService(IServiceProvider provider)
+    {
+        _runtimes = new ConcurrentDictionary<RedisConsumerAttribute, RedisConsumerHandler>();
+        _provider = provider;
+    }
+    
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        ConcurrentDictionary<RedisConsumerAttribute, List<Type>> generic = GetMaps();
+        
+        List<Task> tasksPriority = new List<Task>();
+        foreach ((RedisConsumerAttribute key, List<Type> consumers) in generic)
+        {
+            List<MelnorenConsumer> instances = new List<MelnorenConsumer>();
+            // GetServiceOrCreateInstance returns a registered service or builds one by constructor
+            // injection. Anything that is not a MelnorenConsumer is skipped without notice.
+            foreach (Type consumer in consumers) if (_provider.GetServiceOrCreateInstance(consumer) is MelnorenConsumer instance) instances.Add(instance);
+            RedisConsumerHandler handlerPriority = new RedisConsumerHandler(_provider, key, instances);
+            // GetOrAdd keeps a handler already stored for the queue, so a repeated run does not
+            // replace it.
+            RedisConsumerHandler priority = _runtimes.GetOrAdd(key, handlerPriority);
+            tasksPriority.Add(priority.Start(stoppingToken));
+        }
+
+        // Each Start returns once its subscription is set up, so this await ends early while
+        // messages keep arriving through the subscription callbacks.
+        await Task.WhenAll(tasksPriority);
+    }
+    
+    private static ConcurrentDictionary<RedisConsumerAttribute, List<Type>> GetMaps()
+    {
+        Assembly? assembly = Assembly.GetEntryAssembly();
+        ConcurrentDictionary<RedisConsumerAttribute, List<Type>> generic = new ConcurrentDictionary<RedisConsumerAttribute, List<Type>>();
+        if (assembly is null) return generic;
+        List<TypeInfo> consumers = assembly.DefinedTypes.Where(x => x.IsBasedOn(typeof(MelnorenConsumer<>)) && x.HasAttribute<RedisConsumerAttribute>()).ToList();
+
+        foreach (TypeInfo consumer in consumers)
+        {
+            IEnumerable<RedisConsumerAttribute> attributes = consumer.GetCustomAttributes<RedisConsumerAttribute>();
+            // A class with several attributes joins several groups, one per queue.
+            foreach (RedisConsumerAttribute attribute in attributes) generic.GetOrAdd(attribute, new List<Type>()).Add(consumer);
+        }
+
+        return generic;
+    }
+}

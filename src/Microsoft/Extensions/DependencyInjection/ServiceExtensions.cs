@@ -1,0 +1,45 @@
+#pragma warning disable CS1591
+// ReSharper disable CheckNamespace
+using Melnoren.Apis.Services.Abstractions;
+using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Microsoft.Extensions.DependencyInjection;
+
+internal static class ServiceExtensions
+{
+    public static void AddMelnorenServices(this IServiceCollection services)
+    {
+        var assembly = Assembly.GetEntryAssembly();
+
+        if (assembly != null)
+        {
+            var implementations = assembly.DefinedTypes
+                .Where(x => x.IsBasedOn(typeof(IBaseService<>)) && x.IsClass && !x.IsAbstract);
+
+            var abstractions = assembly.DefinedTypes
+                .Where(x => x.IsBasedOn(typeof(IBaseService<>)) && x.IsInterface);
+
+            foreach (var implementation in implementations)
+            {
+                RegisterServices(services, implementation,
+                    abstractions.Where(x => implementation.IsBasedOn(x)));
+            }
+        }
+    }
+
+    private static void RegisterServices(IServiceCollection services, TypeInfo implementation, IEnumerable<TypeInfo> abstractions)
+    {
+        foreach (var abstraction in abstractions)
+        {
+            services.AddSingleton(abstraction, provider =>
+                ActivatorUtilities.CreateInstance(provider, implementation));
+
+            foreach (var impl in abstraction.ImplementedInterfaces.Where(x => x.IsBasedOn(typeof(IBaseService<>)) && x.IsInterface))
+            {
+                services.AddSingleton(impl, provider =>
+                    ActivatorUtilities.CreateInstance(provider, implementation));
+            }
+        }
+    }
+}
