@@ -1,9 +1,13 @@
+namespace Melnoren.Apis;
+
 using AutoMapper;
 
 using Melnoren.Apis.Documents.Swagger;
 using Melnoren.Apis.Https;
 using Melnoren.Apis.Logs;
 using Melnoren.Apis.Logs.Filters;
+using Melnoren.Apis.Logs.Middlewares;
+using Melnoren.Apis.Logs.Options;
 using Melnoren.Apis.Messages;
 using Melnoren.Apis.Persistences.Elasticsearch;
 using Melnoren.Apis.Persistences.OpenSearch;
@@ -29,8 +33,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.ResponseCompression;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.StaticFiles;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 
 using Newtonsoft.Json.Converters;
 
@@ -42,8 +44,6 @@ using FluentValidation;
 using FluentValidation.AspNetCore;
 using Microsoft.Extensions.Configuration;
 using HealthChecks.UI.Client;
-
-namespace Melnoren.Apis;
 
 /// <summary>
 /// Startup glue shared by every service: one call on the builder registers everything, one call on
@@ -137,6 +137,9 @@ public static class MelnorenApisExtensions
 
             /// Đăng ký S3
             services.AddMelnorenS3(context);
+
+            /// Đăng ký Minio
+            services.AddMelnorenMinio(context);
 
             /// Đăng ký Redis
             services.AddMelnorenRedis(context);
@@ -255,6 +258,10 @@ public static class MelnorenApisExtensions
 
         /// Sử dụng định tuyến
         app.UseRouting();
+
+        // Placed after routing, so the middleware sees the matched endpoint and its NoLog marker.
+        if (app.Services.GetRequiredService<LogsOptions>().Controller)
+            app.UseMiddleware<RequestResponseLoggingMiddleware>();
 
         /// Sử dụng security authorization
         app.UseAuthorization();

@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using Melnoren.Apis.Dtos;
 using Melnoren.Apis.Entities;
 using Melnoren.Apis.Models;
 using Melnoren.Apis.Requests;

@@ -1,3 +1,5 @@
+namespace Melnoren.Apis.Https;
+
 #region
 
 using System.Net.Http.Headers;
@@ -8,12 +10,11 @@ using Melnoren.Apis.Https.Handlers;
 using Melnoren.Apis.Https.Models;
 using Melnoren.Apis.Https.Options;
 using Melnoren.Apis.Logs;
+using Melnoren.Apis.Logs.Models;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Newtonsoft.Json.Linq;
 
 #endregion
-
-namespace Melnoren.Apis.Https;
 
 internal static class HttpExtensions
 {

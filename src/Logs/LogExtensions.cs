@@ -5,24 +5,22 @@
  * LogFormatProvider later parses that payload back out of the message text and merges it into the
  * written line.
  */
+namespace Melnoren.Apis.Logs;
+
 using System.Collections.Concurrent;
 using Melnoren.Apis.Logs.Loggers;
 using Melnoren.Apis.Logs.Models;
+using Melnoren.Apis.Logs.Options;
 using Melnoren.Apis.Logs.Providers;
 using Melnoren.Apis.Logs.Providers.Abstractions;
-using Melnoren.Apis.Messages.Models;
 using Melnoren.Apis.Serializations.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Configuration;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-
-namespace Melnoren.Apis.Logs;
 
 internal static class LogExtensions
 {
@@ -40,6 +38,7 @@ internal static class LogExtensions
     {
         // IHttpContextAccessor must be registered as well, or this singleton cannot be resolved.
         services.AddSingleton<ILogFormatProvider, LogFormatProvider>();
+        services.AddSingleton(new LogsOptions(context.Configuration.GetSection("logs")));
     }
 
     /// <summary>

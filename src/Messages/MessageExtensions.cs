@@ -7,6 +7,8 @@
  * scanning the entry assembly, and two helpers log consumed and produced messages as warning-level
  * tracing entries.
  */
+namespace Melnoren.Apis.Messages;
+
 using System.Collections.Concurrent;
 using System.Reflection;
 using Melnoren.Apis.Logs;
@@ -27,9 +29,6 @@ using Melnoren.Apis.Messages.Redis.Handlers.Abstractions;
 using Melnoren.Apis.Messages.Redis.Services;
 using Melnoren.Commons;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
-using Microsoft.Extensions.Logging;
-
-namespace Melnoren.Apis.Messages;
 
 internal static class MessageExtensions
 {

@@ -3,14 +3,14 @@
  * from the level and category name, merges in the current request's tracing, and then merges in
  * the parsed message.
  */
+namespace Melnoren.Apis.Logs.Providers;
+
 using Melnoren.Apis.Logs.Providers.Abstractions;
 using Melnoren.Apis.Serializations.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-
-namespace Melnoren.Apis.Logs.Providers;
 
 internal class LogFormatProvider : ILogFormatProvider
 {

@@ -75,7 +75,7 @@ namespace Melnoren.Apis.Services.Mongo
                 settings.ClusterConfigurator = builder =>
                 {
                     MongoDbEventSubscriber subscriber = new MongoDbEventSubscriber();
-                    builder.Subscribe(subscriber);
+                    builder.Subscribe((MongoDB.Driver.Core.Events.IEventSubscriber)(object)subscriber);
                 };
             }
 

@@ -13,7 +13,6 @@ using Melnoren.Apis.Services.Mongo.Repositories.Abstractions;
 using Melnoren.Commons;
 using Melnoren.Apis.Serializations.Bson;
 using MongoDB.Bson;
-using Melnoren.Apis.Resources;
 
 namespace Melnoren.Apis.Services.Mongo
 {

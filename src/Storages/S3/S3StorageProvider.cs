@@ -1,6 +1,5 @@
 using Amazon.S3;
 using Amazon.S3.Model;
-using Melnoren.Apis.Storages.Abstractions;
 using Melnoren.Apis.Storages.S3.Options;
 using Melnoren.Apis.Storages.S3.Abstractions;
 

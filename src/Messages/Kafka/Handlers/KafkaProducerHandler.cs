@@ -9,7 +9,7 @@ using Newtonsoft.Json;
 
 namespace Melnoren.Apis.Messages.Kafka.Handlers;
 
-internal class KafkaProducerHandler : IKafkaProducerHandler
+internal class KafkaProducerHandler : IKafkaProducerHandler, IDisposable
 {
     private readonly IProducer<Null, string> _client;
 

@@ -11,7 +11,7 @@ using RabbitMQ.Client;
 
 namespace Melnoren.Apis.Messages.Rabbit.Handlers;
 
-internal class RabbitProducerHandler : IRabbitProducerHandler
+internal class RabbitProducerHandler : IRabbitProducerHandler, IDisposable
 {
     private readonly IConnection _connection;
 

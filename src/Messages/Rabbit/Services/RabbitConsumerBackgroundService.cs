@@ -36,7 +36,7 @@ internal class RabbitConsumerBackgroundService : BackgroundService
         foreach ((RabbitConsumerAttribute key, List<Type> consumers) in generic)
         {
             List<MelnorenConsumer> instances = new List<MelnorenConsumer>();
-            foreach (Type consumer in consumers) if (_provider.GetServiceOrCreateInstance(consumer) is MelnorenConsumer instance) instances.Add(instance);
+            foreach (Type consumer in consumers) if (ActivatorUtilities.GetServiceOrCreateInstance(_provider, consumer) is MelnorenConsumer instance) instances.Add(instance);
             // Constructing the handler opens a broker connection right away. If that throws,
             // ExecuteAsync fails before any later queue starts.
             RabbitConsumerHandler handlerPriority = new RabbitConsumerHandler(_options, key, instances);

@@ -33,7 +33,7 @@ internal class RedisConsumerBackgroundService : BackgroundService
             List<MelnorenConsumer> instances = new List<MelnorenConsumer>();
             // GetServiceOrCreateInstance returns a registered service or builds one by constructor
             // injection. Anything that is not a MelnorenConsumer is skipped without notice.
-            foreach (Type consumer in consumers) if (_provider.GetServiceOrCreateInstance(consumer) is MelnorenConsumer instance) instances.Add(instance);
+            foreach (Type consumer in consumers) if (ActivatorUtilities.GetServiceOrCreateInstance(_provider, consumer) is MelnorenConsumer instance) instances.Add(instance);
             RedisConsumerHandler handlerPriority = new RedisConsumerHandler(_provider, key, instances);
             // GetOrAdd keeps a handler already stored for the queue, so a repeated run does not
             // replace it.

@@ -69,7 +69,7 @@ internal static class MongoExtensions
         {
             settings.ClusterConfigurator = cb =>
             {
-                cb.Subscribe(new MongoDbEventSubscriber());
+                cb.Subscribe((MongoDB.Driver.Core.Events.IEventSubscriber)(object)new MongoDbEventSubscriber());
             };
         }
 

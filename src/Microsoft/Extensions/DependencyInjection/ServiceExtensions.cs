@@ -1,5 +1,6 @@
 #pragma warning disable CS1591
 // ReSharper disable CheckNamespace
+using Melnoren.Apis;
 using Melnoren.Apis.Services.Abstractions;
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;

@@ -40,7 +40,7 @@ internal class ElasticsearchHealthCheck : IHealthCheck
         {
             // The health-check token is passed along, so cancellation or timeout ends the ping and
             // is handled by the catch below.
-            var result = await _client.PingAsync(cancellationToken: cancellationToken);
+            var result = await _client.PingAsync(ct: cancellationToken);
             // Only an exact 200 is healthy. Other codes, or a missing code, use the registration's
             // failure status.
             return result.ApiCall.HttpStatusCode switch

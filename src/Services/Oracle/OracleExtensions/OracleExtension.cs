@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using System.Linq;
-using WorkExtensions.Util;
 
 namespace Melnoren.Apis.Services.Oracle.OracleExtensions
 {
