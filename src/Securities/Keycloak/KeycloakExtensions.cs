@@ -24,8 +24,6 @@ internal static class KeycloakExtensions
             {
                 options.Authority = $"{url!.TrimEnd('/')}/realms/{realm}";
                 options.RequireHttpsMetadata = url.StartsWith("https", StringComparison.OrdinalIgnoreCase);
-                // Claims keep their token names, so "preferred_username" can be read as it is.
-                options.MapInboundClaims = false;
                 options.Audience = audience;
                 options.TokenValidationParameters.ValidateAudience = audience.IsStringNotEmpty();
             });
