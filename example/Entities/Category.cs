@@ -1,0 +1,7 @@
+using Melnoren.Apis.Entities;
+
+namespace Melnoren.Example.Entities;
+
+public class Category : BaseEntity
+{
+}

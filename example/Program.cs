@@ -1,0 +1,9 @@
+using Melnoren.Apis;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.UseMelnoren();
+
+var app = builder.Build();
+app.UseMelnoren();
+
+app.Run();

@@ -1,0 +1,38 @@
+using System.Net;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Melnoren.Apis;
+using Newtonsoft.Json.Linq;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Melnoren.Apis.Tests;
+
+/// <summary>
+/// Job 1: a service started with the two UseMelnoren calls and only a few settings.
+/// </summary>
+public class StartTests
+{
+    [Fact]
+    public async Task Service_starts_answers_health_and_logs_json_lines()
+    {
+        await using var app = await TestHost.StartAsync(new() { ["service_name"] = "start-test" });
+        using var client = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+
+        Assert.Equal("pong", await client.GetStringAsync("health/ping"));
+
+        var health = JObject.Parse(await client.GetStringAsync("health"));
+        Assert.Equal("Healthy", health["status"]?.ToString());
+        Assert.Empty((JObject)health["entries"]!);
+
+        var lines = TestHost.CaptureConsole(() => app.Services.GetRequiredService<ILogger<StartTests>>().LogWarning("disk almost full"));
+        var line = JObject.Parse(Assert.Single(lines));
+        Assert.Equal("WARNING", line["level"]?.ToString());
+        Assert.Equal(typeof(StartTests).FullName, line["logger_name"]?.ToString());
+        Assert.Equal("start-test", line["application_name"]?.ToString());
+        Assert.Equal("disk almost full", line["message"]?.ToString());
+    }
+}
