@@ -8,7 +8,7 @@ namespace Melnoren.Example.Controllers;
 
 [ApiController]
 [Route("categories")]
-public class CategoriesController(IServiceProvider provider, IProductService products)
+public class CategoriesController(IServiceProvider provider, ICategoryService categories, IProductService products)
     : BaseController<Category, CategoryFilterRequest, CategoryActionRequest>(provider)
 {
     /// <summary>
@@ -16,6 +16,7 @@ public class CategoriesController(IServiceProvider provider, IProductService pro
     /// </summary>
     protected override async Task<bool> CanUpdateAsync(string idOrCode, CancellationToken token)
     {
-        return await products.Count(x => x.CategoryCode == idOrCode, token) == 0;
+        var category = await categories.GetByIdOrCode(idOrCode, token);
+        return category is null || await products.Count(x => x.CategoryCode == category.Code, token) == 0;
     }
 }
