@@ -25,7 +25,7 @@ public class ProductConsumer : MelnorenConsumer<ProductMessage>
         // RabbitMQ delivers only to a declared queue, so the producer's exchange, this queue and
         // their binding are declared before the queue is consumed.
         var rabbit = configuration.GetSection("rabbit");
-        if (!rabbit.Exists()) return;
+        if (string.IsNullOrEmpty(rabbit["url"])) return;
         var factory = new ConnectionFactory
         {
             HostName = rabbit["url"],

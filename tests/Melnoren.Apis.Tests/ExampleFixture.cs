@@ -40,6 +40,17 @@ public sealed class ExampleFixture : IAsyncLifetime
     }
 
     /// <summary>
+    /// Settings for another instance that takes no messages from the brokers, so it does not
+    /// compete with the shared instance for them.
+    /// </summary>
+    public static Dictionary<string, string> Quiet => new()
+    {
+        ["kafka__url"] = "",
+        ["rabbit__url"] = "",
+        ["redis__Url"] = "127.0.0.1:1"
+    };
+
+    /// <summary>
     /// Starts another instance, with some settings changed through the environment, and waits
     /// until it answers; the caller stops it.
     /// </summary>
@@ -76,6 +87,18 @@ public sealed class ExampleFixture : IAsyncLifetime
         }
         Stop(process);
         throw new InvalidOperationException("the example did not start:\n" + string.Join("\n", lines));
+    }
+
+    /// <summary>
+    /// A loopback address on a port nothing listens on now.
+    /// </summary>
+    public static string FreeUrl()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return $"http://127.0.0.1:{port}";
     }
 
     public static void Stop(Process? process)

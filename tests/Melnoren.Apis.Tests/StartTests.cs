@@ -1,10 +1,6 @@
-using System.Net;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.Extensions.Configuration;
+using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Melnoren.Apis;
 using Newtonsoft.Json.Linq;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,7 +10,8 @@ namespace Melnoren.Apis.Tests;
 /// <summary>
 /// Job 1: a service started with the two UseMelnoren calls and only a few settings.
 /// </summary>
-public class StartTests
+[Collection("example")]
+public class StartTests(ExampleFixture example)
 {
     [Fact]
     public async Task Service_starts_answers_health_and_logs_json_lines()
@@ -34,5 +31,26 @@ public class StartTests
         Assert.Equal(typeof(StartTests).FullName, line["logger_name"]?.ToString());
         Assert.Equal("start-test", line["application_name"]?.ToString());
         Assert.Equal("disk almost full", line["message"]?.ToString());
+    }
+
+    [Fact]
+    public async Task Elastic_apm_attaches_only_with_its_section()
+    {
+        var lines = new ConcurrentQueue<string>();
+        var url = ExampleFixture.FreeUrl();
+        var settings = ExampleFixture.Quiet;
+        settings["ElasticApm__ServerUrl"] = "http://127.0.0.1:1";
+        var process = await ExampleFixture.StartAsync(settings, lines, url);
+        try
+        {
+            using var client = new HttpClient { BaseAddress = new Uri(url) };
+            Assert.Equal("pong", await client.GetStringAsync("health/ping"));
+            Assert.Contains(ExampleFixture.Parse(lines), x => x["logger_name"]?.ToString() == "Elastic.Apm");
+            Assert.DoesNotContain(example.Logs(), x => x["logger_name"]?.ToString() == "Elastic.Apm");
+        }
+        finally
+        {
+            ExampleFixture.Stop(process);
+        }
     }
 }
