@@ -12,7 +12,8 @@ namespace Melnoren.Apis.Services.Oracle.OracleExtensions
 {
     /// <summary>
     /// Registers the Oracle database services from every configuration section whose key contains
-    /// "OrclDbW4ConnectionInfo".
+    /// "OrclDbW4ConnectionInfo" and that has a ConnectionString, so a section holding only the
+    /// UserID and Password is not registered as a database.
     /// </summary>
     public static class OracleExtension
     {
@@ -23,7 +24,7 @@ namespace Melnoren.Apis.Services.Oracle.OracleExtensions
 
             // Sections are visited in configuration order. Each one adds another context
             // registration, and the service container resolves the last registration it holds.
-            foreach (var configSection in context.Configuration.GetChildren().Where(x => x.Key.Contains("OrclDbW4ConnectionInfo")))
+            foreach (var configSection in context.Configuration.GetChildren().Where(x => x.Key.Contains("OrclDbW4ConnectionInfo") && x["ConnectionString"] is not null))
             {
                 // A section that is absent or not configured returns from the whole method, so any
                 // later matching sections are never registered.

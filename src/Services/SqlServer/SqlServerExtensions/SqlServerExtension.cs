@@ -27,9 +27,9 @@ namespace Melnoren.Apis.Services.SqlServer.SqlServerExtensions
         public static void UseSqlServer(this IServiceCollection service, WebHostBuilderContext context)
         {
             IConfiguration configuration = context.Configuration;
-            // Every top-level section whose key contains "database" is treated as a database
-            // config.
-            var databaseInits = context.Configuration.GetChildren().Where(x => x.Key.Contains("database"));
+            // Every top-level section whose key contains "database" and that has a ConnectionString
+            // is treated as a database config; the credentials section "database" has none.
+            var databaseInits = context.Configuration.GetChildren().Where(x => x.Key.Contains("database") && x["ConnectionString"] is not null);
             foreach (var item in databaseInits)
             {
                 if (!item.Exists())
