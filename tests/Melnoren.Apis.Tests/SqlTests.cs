@@ -259,6 +259,25 @@ public class SqlTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => sql.Repository<SqlItemRow>().InsertOneAsync(new SqlItemRow { Name = "z" }, default));
         await Assert.ThrowsAsync<InvalidOperationException>(() => orcl.Repository<OrclItemRow>().InsertOneAsync(new OrclItemRow { Name = "z" }, default));
     }
+
+    [Fact]
+    public async Task Indexes_reach_tables_and_columns_whose_names_need_quoting()
+    {
+        using var sql = new SqlDb();
+        using var orcl = new OrclDb();
+        await sql.Repository<SqlItem>().CreateIndexesAsync(new() { ["IX_Name"] = ["Name"], ["IX_Name_Qty"] = ["Name", "Qty"] });
+        await sql.Repository<SqlOrder>().CreateIndexAsync("IX_Price", "unit.price");
+        await orcl.Repository<OrclItem>().CreateIndexesAsync(new() { ["IX_Name"] = ["Name"], ["IX_Name_Qty"] = ["Name", "Qty"] });
+        await orcl.Repository<OrclOrder>().CreateIndexAsync("IX_Price", "unit\"price");
+
+        Assert.Equal(["IX_Name ON SqlItems (Name)", "IX_Name_Qty ON SqlItems (Name,Qty)", "IX_Price ON sales.Orders (unit.price)"], Indexes(sql.Context));
+        Assert.Equal(["IX_Name ON OrclItems (Name)", "IX_Name_Qty ON OrclItems (Name,Qty)", "IX_Price ON sales.Orders (unit\"price)"], Indexes(orcl.Context));
+    }
+
+    // The indexes SQLite holds, each with its table and columns.
+    private static List<string> Indexes(DbContext context) => context.Database.SqlQueryRaw<string>(
+        "SELECT m.name || ' ON ' || m.tbl_name || ' (' || (SELECT group_concat(i.name) FROM pragma_index_info(m.name) i) || ')' AS Value " +
+        "FROM sqlite_master m WHERE m.type = 'index' AND m.sql IS NOT NULL ORDER BY m.name").ToList();
 }
 
 /// <summary>
