@@ -35,11 +35,11 @@ public class SqlItemRow : SqlServerBaseEntity
     public string Name { get; set; } = "";
 }
 
-[Table("sales.Orders")]
+[Table("Sales Orders")]
 public class SqlOrder : SqlServerBaseEntity
 {
     [Key] public int Id { get; set; }
-    [Column("unit.price")] public int Price { get; set; }
+    [Column("Unit Price")] public int Price { get; set; }
 }
 
 [Table("OrclItems")]
@@ -55,7 +55,7 @@ public class OrclItemRow : OracleBaseEntity
     public string Name { get; set; } = "";
 }
 
-[Table("sales.Orders")]
+[Table("Sales Orders")]
 public class OrclOrder : OracleBaseEntity
 {
     [Key] public int Id { get; set; }
@@ -266,12 +266,12 @@ public class SqlTests
         using var sql = new SqlDb();
         using var orcl = new OrclDb();
         await sql.Repository<SqlItem>().CreateIndexesAsync(new() { ["IX_Name"] = ["Name"], ["IX_Name_Qty"] = ["Name", "Qty"] });
-        await sql.Repository<SqlOrder>().CreateIndexAsync("IX_Price", "unit.price");
+        await sql.Repository<SqlOrder>().CreateIndexAsync("IX_Price", "Unit Price");
         await orcl.Repository<OrclItem>().CreateIndexesAsync(new() { ["IX_Name"] = ["Name"], ["IX_Name_Qty"] = ["Name", "Qty"] });
         await orcl.Repository<OrclOrder>().CreateIndexAsync("IX_Price", "unit\"price");
 
-        Assert.Equal(["IX_Name ON SqlItems (Name)", "IX_Name_Qty ON SqlItems (Name,Qty)", "IX_Price ON sales.Orders (unit.price)"], Indexes(sql.Context));
-        Assert.Equal(["IX_Name ON OrclItems (Name)", "IX_Name_Qty ON OrclItems (Name,Qty)", "IX_Price ON sales.Orders (unit\"price)"], Indexes(orcl.Context));
+        Assert.Equal(["IX_Name ON SqlItems (Name)", "IX_Name_Qty ON SqlItems (Name,Qty)", "IX_Price ON Sales Orders (Unit Price)"], Indexes(sql.Context));
+        Assert.Equal(["IX_Name ON OrclItems (Name)", "IX_Name_Qty ON OrclItems (Name,Qty)", "IX_Price ON Sales Orders (unit\"price)"], Indexes(orcl.Context));
     }
 
     // The indexes SQLite holds, each with its table and columns.

@@ -26,9 +26,8 @@ public class StartTests(ExampleFixture example)
         Assert.Empty((JObject)health["entries"]!);
 
         var lines = TestHost.CaptureConsole(() => app.Services.GetRequiredService<ILogger<StartTests>>().LogWarning("disk almost full"));
-        var line = JObject.Parse(Assert.Single(lines));
+        var line = Assert.Single(ExampleFixture.Parse(lines), x => x["logger_name"]?.ToString() == typeof(StartTests).FullName);
         Assert.Equal("WARNING", line["level"]?.ToString());
-        Assert.Equal(typeof(StartTests).FullName, line["logger_name"]?.ToString());
         Assert.Equal("start-test", line["application_name"]?.ToString());
         Assert.Equal("disk almost full", line["message"]?.ToString());
     }

@@ -173,8 +173,8 @@ namespace Melnoren.Apis.Services.SqlServer.Repositories
             // Uses the mapped table name from the model, which includes any fluent configuration,
             // not the [Table] attribute read by GetTableName.
             var tableName = _dbContext.Model.FindEntityType(typeof(TEntity)).GetTableName();
-            var columns = string.Join(",", properties.Select(QuoteName));
-            var sqlText = $"CREATE INDEX {QuoteIdentifier(indexName)} ON {QuoteName(tableName)} ({columns})";
+            var columns = string.Join(",", properties.Select(QuoteIdentifier));
+            var sqlText = $"CREATE INDEX {QuoteIdentifier(indexName)} ON {QuoteIdentifier(tableName)} ({columns})";
 
             await _dbContext.Database.ExecuteSqlRawAsync(sqlText);
         }
@@ -214,16 +214,8 @@ namespace Melnoren.Apis.Services.SqlServer.Repositories
         /// </summary>
         private static string QuoteIdentifier(string name)
         {
-            return string.Join(".", (name ?? string.Empty).Split('.').Select(QuoteName));
-        }
-
-        /// <summary>
-        /// Brackets one whole name, so a dot stays part of it: the table "sales.Orders" becomes
-        /// "[sales.Orders]". Table and column names from the model are quoted this way.
-        /// </summary>
-        private static string QuoteName(string part)
-        {
-            return "[" + part.Trim().Trim('[', ']').Replace("]", "]]") + "]";
+            return string.Join(".", (name ?? string.Empty).Split('.')
+                .Select(part => "[" + part.Trim().Trim('[', ']').Replace("]", "]]") + "]"));
         }
     }
 }
