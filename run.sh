@@ -50,7 +50,7 @@ start_servers() {
     install_packages
     trap stop_servers EXIT
 
-    dotnet build Melnoren.sln -v q -nologo
+    dotnet build Melnoren.sln -v q -nologo -clp:ErrorsOnly
     dotnet stubs/MongoServer/bin/Debug/net10.0/MongoServer.dll "$MONGO_PORT" >"$RUN_DIR/mongo.log" 2>&1 &
     pids+=($!)
     dotnet stubs/SearchServer/bin/Debug/net10.0/SearchServer.dll --urls "http://127.0.0.1:$SEARCH_PORT" >"$RUN_DIR/search.log" 2>&1 &
