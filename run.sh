@@ -94,7 +94,7 @@ start_servers() {
 case "${1:-}" in
     example)
         start_servers
-        dotnet example/bin/Debug/net10.0/Melnoren.Example.dll
+        cd example && dotnet bin/Debug/net10.0/Melnoren.Example.dll
         ;;
     test)
         start_servers
