@@ -10,5 +10,5 @@ public class CaughtableException : Exception
     {
     }
 
-    public string Code { get; init; } = "400";
+    public string Code { get; } = "400";
 }

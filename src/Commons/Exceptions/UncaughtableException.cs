@@ -10,5 +10,5 @@ public class UncaughtableException : Exception
     {
     }
 
-    public string Code { get; init; } = "500";
+    public string Code { get; } = "500";
 }
