@@ -24,6 +24,7 @@ stop_servers() {
     for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done
     redis-cli -p "$REDIS_PORT" shutdown nosave >/dev/null 2>&1 || true
     rabbitmqctl stop >/dev/null 2>&1 || true
+    epmd -kill >/dev/null 2>&1 || true
 }
 
 wait_port() {
