@@ -256,6 +256,16 @@ public static class MelnorenApisExtensions
         /// Sử dụng security authentication
         app.UseAuthentication();
 
+        /// Ghi nhớ stream được sử dụng để có thể dùng nhiều lần
+        app.Use(async (context, next) =>
+        {
+            // Added before routing and the endpoints, so every request, controllers' included,
+            // reaches the filters with a body that can be rewound and read again.
+            context.Request.EnableBuffering();
+
+            await next();
+        });
+
         /// Sử dụng định tuyến
         app.UseRouting();
 
@@ -274,17 +284,6 @@ public static class MelnorenApisExtensions
         {
             Predicate = _ => true,
             ResponseWriter = UIResponseWriter.WriteHealthCheckUIResponse
-        });
-
-        /// Ghi nhớ stream được sử dụng để có thể dùng nhiều lần
-        app.Use(async (context, next) =>
-        {
-            // This middleware is added after UseEndpoints, so requests handled by controllers may
-            // reach it only on the way back; filters that read the body cannot rely on it being
-            // rewindable.
-            context.Request.EnableBuffering();
-
-            await next();
         });
 
         // Elastic APM is attached only when an ElasticApm section exists, so services without it

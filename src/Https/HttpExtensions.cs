@@ -156,9 +156,8 @@ internal static class HttpExtensions
 
                     if (name != null)
                     {
-                        // Add throws on a repeated field name; any such error is caught and
-                        // discarded when this runs from LogHttp.
-                        properties.Add(name, item);
+                        // A repeated field name joins its values with "|", e.g. a=1&a=2 gives "1|2".
+                        properties[name] = properties.TryGetValue(name, out var earlier) ? $"{earlier}|{item}" : item;
                     }
                 }
 
@@ -252,8 +251,8 @@ internal static class HttpExtensions
         HttpResponseMessage response,
         long duration = 0)
     {
-        // StartNew with an async lambda yields a task that completes at the first await inside the
-        // lambda, so awaiting it does not wait for the log entry to be written.
+        // StartNew with an async lambda yields a task of a task; Unwrap makes the await last until
+        // the log entry is written.
         await Task.Factory.StartNew(async () =>
         {
             // Any failure while building or writing the trace is swallowed, so logging never
@@ -295,7 +294,7 @@ internal static class HttpExtensions
             {
                 /* ignored */
             }
-        });
+        }).Unwrap();
     }
     
     internal static string GetSpanExportable(
@@ -306,12 +305,11 @@ internal static class HttpExtensions
             return string.Empty;
         }
 
-        // The key comparison is exact and case-sensitive, so a header sent with different casing
-        // is not matched.
-        var header = accessor.HttpContext.Request.Headers.FirstOrDefault(x => x.Key == "x-span-export");
+        // Header names are matched whatever their casing.
+        var header = accessor.HttpContext.Request.Headers["x-span-export"];
         // Returns the string "false" when the header is absent, but an empty string when there is
         // no current request.
-        return header.Value.FirstOrDefault() ?? "false";
+        return header.FirstOrDefault() ?? "false";
     }
 
     internal static string GetSpanCode(
@@ -322,10 +320,10 @@ internal static class HttpExtensions
             return string.Empty;
         }
 
-        var header = accessor.HttpContext.Request.Headers.FirstOrDefault(x => x.Key == "x-b3-spanid");
+        var header = accessor.HttpContext.Request.Headers["x-b3-spanid"];
         // Falls back to a value derived from the request's TraceIdentifier, so the same request
         // always yields the same span code when no x-b3-spanid header is sent.
-        return header.Value.FirstOrDefault() ?? GetCode(accessor);
+        return header.FirstOrDefault() ?? GetCode(accessor);
     }
     
     internal static string GetTraceCode(
@@ -336,10 +334,10 @@ internal static class HttpExtensions
             return string.Empty;
         }
 
-        var header = accessor.HttpContext.Request.Headers.FirstOrDefault(x => x.Key == "x-b3-traceid");
+        var header = accessor.HttpContext.Request.Headers["x-b3-traceid"];
         // Uses the same fallback as the span code, so without both B3 headers the trace code and
         // the span code are equal.
-        return header.Value.FirstOrDefault() ?? GetCode(accessor);
+        return header.FirstOrDefault() ?? GetCode(accessor);
     }
 
     private static string GetCorrelation(
@@ -393,7 +391,7 @@ internal static class HttpExtensions
             "application/json",
             "application/json-patch+json",
             "application/*+json"
-        }.Contains(value);
+        }.Contains(value) || value.EndsWith("+json");
     }
     
     private const string HEX_CHARS = "0123456789abcdef";

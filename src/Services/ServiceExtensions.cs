@@ -28,16 +28,17 @@ namespace Melnoren.Apis.Services
 
         private static void RegisterServices(IServiceCollection services, TypeInfo implementation, IEnumerable<TypeInfo> abstractions)
         {
+            // One singleton of the class answers every interface it is exposed through; a shared
+            // interface may be registered repeatedly with the last one winning.
+            services.AddSingleton(implementation, provider => ActivatorUtilities.CreateInstance(provider, implementation));
+
             foreach (var info in abstractions)
             {
-                // Each registration builds its own instance, so one class exposed through several
-                // interfaces yields separate singletons, and a shared interface may be registered
-                // repeatedly with the last one winning.
-                services.AddSingleton(info, provider => ActivatorUtilities.CreateInstance(provider, implementation));
+                services.AddSingleton(info, provider => provider.GetRequiredService(implementation));
 
                 foreach (var inter in info.ImplementedInterfaces.Where(x => x.IsBasedOn(typeof(IBaseService<>)) && x.IsInterface))
                 {
-                    services.AddSingleton(inter, provider => ActivatorUtilities.CreateInstance(provider, implementation));
+                    services.AddSingleton(inter, provider => provider.GetRequiredService(implementation));
                 }
             }
         }

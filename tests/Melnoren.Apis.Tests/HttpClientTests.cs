@@ -46,8 +46,9 @@ public class HttpClientTests(ExampleFixture example)
             Content = new StringContent($$"""{"name":"Dấu vết","categoryCode":"{{category["code"]}}"}""", Encoding.UTF8, "application/json")
         };
         request.Headers.Add("Authorization", $"Bearer {await example.GetTokenAsync("ivan")}");
-        request.Headers.Add("x-b3-traceid", trace);
-        request.Headers.Add("x-b3-spanid", "caller-span");
+        // B3 headers are matched whatever the casing they arrive in.
+        request.Headers.Add("X-B3-TraceId", trace);
+        request.Headers.Add("X-B3-SpanId", "caller-span");
         await example.Client.SendAsync(request);
 
         // The product's category check goes out through the typed client.

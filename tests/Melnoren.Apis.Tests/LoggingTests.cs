@@ -4,6 +4,9 @@ using System.Text;
 using Melnoren.Apis.Logs.Filters;
 using Melnoren.Apis.Models;
 using Melnoren.Commons.Exceptions;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
 
 namespace Melnoren.Apis.Tests;
@@ -40,6 +43,14 @@ public class LoggingTests(ExampleFixture example)
         Assert.Equal(200, responseLine.SelectToken("response.status")?.Value<int>());
         Assert.Equal(0, responseLine.SelectToken("response.value.count")?.Value<int>());
         Assert.NotNull(responseLine.SelectToken("message.duration"));
+
+        // A result that sets its own status, such as NotFound, is logged with that status.
+        var missing = Guid.NewGuid().ToString("N")[..16];
+        var notFound = new HttpRequestMessage(HttpMethod.Post, "categories/NO-SUCH-CODE");
+        notFound.Headers.Add("x-b3-traceid", missing);
+        Assert.Equal(HttpStatusCode.NotFound, (await example.Client.SendAsync(notFound)).StatusCode);
+        var notFoundLine = (await example.WaitForLogsAsync(x => x["traceId"]?.ToString() == missing && x.SelectToken("message.title")?.ToString() == "response")).Single();
+        Assert.Equal(404, notFoundLine.SelectToken("response.status")?.Value<int>());
 
         // Without B3 headers both codes come from the request's trace identifier.
         var category = await example.PostJsonAsync("categories/create", new { name = "Không có trace" });
@@ -106,5 +117,42 @@ public class LoggingTests(ExampleFixture example)
         {
             ExampleFixture.Stop(process);
         }
+    }
+
+    [Fact]
+    public async Task Controllers_can_read_the_body_again_and_earlier_middleware_can_still_write()
+    {
+        // Buffering is on for controller requests, so an action or filter can read the body again.
+        await using (var app = await TestHost.StartAsync(new()))
+        {
+            using var client = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+            var response = await client.PostAsync("echo", new StringContent("""{"text":"lại"}""", Encoding.UTF8, "application/json"));
+            Assert.Equal("""{"text":"lại"}""", await response.Content.ReadAsStringAsync());
+        }
+
+        // The logging middleware puts the response body back, so middleware before it still writes.
+        await using (var app = await TestHost.StartAsync(new() { ["logs:controller"] = "true" }, configure: app => app.Use(async (context, next) =>
+        {
+            await next();
+            await context.Response.WriteAsync("!");
+        })))
+        {
+            using var client = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+            Assert.Equal("pong!", await client.GetStringAsync("health/ping"));
+        }
+    }
+}
+
+/// <summary>
+/// Reads the request body once more after model binding has read it.
+/// </summary>
+[ApiController, Route("echo")]
+public class EchoController : ControllerBase
+{
+    [HttpPost]
+    public async Task<string> Post([FromBody] JObject value)
+    {
+        Request.Body.Position = 0;
+        return await new StreamReader(Request.Body).ReadToEndAsync();
     }
 }

@@ -1,8 +1,10 @@
 using Confluent.Kafka;
+using Melnoren.Apis.Messages.Redis.Handlers.Abstractions;
 using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Nito.AsyncEx;
 using StackExchange.Redis;
 
 namespace Melnoren.Apis.Tests;
@@ -15,6 +17,7 @@ namespace Melnoren.Apis.Tests;
 public class MessageTests(ExampleFixture example)
 {
     private static readonly string Kafka = Environment.GetEnvironmentVariable("kafka__url") ?? "127.0.0.1:9092";
+    private static readonly string Redis = Environment.GetEnvironmentVariable("redis__Url") ?? "127.0.0.1:6390";
 
     private static string? Message(JObject line) => line["message"]?.Type == JTokenType.String ? line["message"]!.ToString() : null;
 
@@ -72,21 +75,43 @@ public class MessageTests(ExampleFixture example)
 
         using (var producer = new ProducerBuilder<Null, string>(new ProducerConfig { BootstrapServers = Kafka }).Build())
             await producer.ProduceAsync("product-events", new Message<Null, string> { Value = "not json" });
+        // Redis items pushed with no signal, as while no consumer listens, are taken with the next one.
+        var missed = $"MISSED-{Guid.NewGuid():N}";
+        await using (var redis = await ConnectionMultiplexer.ConnectAsync(Redis))
+            await redis.GetDatabase().ListRightPushAsync("product-list", ["not json", $$"""{"command":"create","code":"{{missed}}","name":"x","by":"hana"}"""]);
         var next = await CreateProductAsync("hana");
 
         Assert.NotEmpty(await example.WaitForLogsAsync(x => Message(x)?.StartsWith("KafkaConsumerHandler consumer exception for product-events") == true));
         Assert.NotEmpty(await example.WaitForLogsAsync(x => Message(x) == $"product-events handled create of {next} by hana", 1, 90));
+        Assert.NotEmpty(await example.WaitForLogsAsync(x => Message(x)?.StartsWith("RedisConsumerHandler consumer exception for product-list") == true));
+        Assert.NotEmpty(await example.WaitForLogsAsync(x => Message(x) == $"product-list handled create of {missed} by hana"));
+        Assert.NotEmpty(await example.WaitForLogsAsync(x => Message(x) == $"product-list handled create of {next} by hana"));
+    }
+
+    [Fact]
+    public async Task Redis_handlers_share_one_connection_and_a_failed_send_throws()
+    {
+        await using (var app = await TestHost.StartAsync(new() { ["redis:Url"] = Redis }))
+        {
+            var connection = await app.Services.GetRequiredService<AsyncLazy<IConnectionMultiplexer>>();
+            Assert.Same(connection, await app.Services.GetRequiredService<AsyncLazy<IConnectionMultiplexer>>());
+        }
+
+        await using (var app = await TestHost.StartAsync(new() { ["redis:Url"] = "127.0.0.1:1,connectTimeout=500" }))
+        {
+            var producer = app.Services.GetRequiredService<IRedisProducerHandler>();
+            await Assert.ThrowsAsync<RedisConnectionException>(() => producer.SendAsync("product-list", "lost"));
+        }
     }
 
     [Fact]
     public async Task The_cache_is_kept_in_redis_when_configured_and_in_memory_otherwise()
     {
-        var redis = Environment.GetEnvironmentVariable("redis__Url") ?? "127.0.0.1:6390";
         var key = Guid.NewGuid().ToString("N");
-        await using (var app = await TestHost.StartAsync(new() { ["redis:Url"] = redis }))
+        await using (var app = await TestHost.StartAsync(new() { ["redis:Url"] = Redis }))
             await app.Services.GetRequiredService<IDistributedCache>().SetStringAsync(key, "giá trị");
 
-        await using var connection = await ConnectionMultiplexer.ConnectAsync(redis);
+        await using var connection = await ConnectionMultiplexer.ConnectAsync(Redis);
         Assert.Equal("giá trị", (string?)await connection.GetDatabase().HashGetAsync(key, "data"));
 
         await using var memory = await TestHost.StartAsync(new());

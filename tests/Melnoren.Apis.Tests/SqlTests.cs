@@ -166,6 +166,16 @@ public class SqlTests
 
         db.Context.ChangeTracker.Clear();
         Assert.Equal([(1, "a2", 5), (2, "b", 9)], (await repository.GetAllAsync(default)).Select(x => (x.Id, x.Name, x.Qty)).Order());
+
+        // A transaction the caller begins is the one committed; a later failing save outside any
+        // transaction reports its own error.
+        await db.UnitOfWork.BeginTransactionAsync();
+        await repository.InsertOneTransactionAsync(new SqlItem { Id = 7, Name = "g" }, default);
+        await db.UnitOfWork.CommitTransactionAsync();
+        await repository.InsertOneTransactionAsync(new SqlItem { Id = 8, Name = null! }, default);
+        Assert.StartsWith("Lỗi Commit DB: ", (await Assert.ThrowsAsync<CaughtableException>(() => db.UnitOfWork.CommitAsync())).Message);
+        db.Context.ChangeTracker.Clear();
+        Assert.Equal([1, 2, 7], (await repository.GetAllAsync(default)).Select(x => x.Id).Order());
     }
 
     [Fact]
@@ -199,6 +209,16 @@ public class SqlTests
 
         db.Context.ChangeTracker.Clear();
         Assert.Equal([(1, "a2", 5), (2, "b", 9)], (await repository.GetAllAsync(default)).Select(x => (x.Id, x.Name, x.Qty)).Order());
+
+        // A transaction the caller begins is the one committed; a later failing save outside any
+        // transaction reports its own error.
+        await db.UnitOfWork.BeginTransactionAsync();
+        await repository.InsertOneTransactionAsync(new OrclItem { Id = 7, Name = "g" }, default);
+        await db.UnitOfWork.CommitTransactionAsync();
+        await repository.InsertOneTransactionAsync(new OrclItem { Id = 8, Name = null! }, default);
+        Assert.StartsWith("Lỗi Commit DB: ", (await Assert.ThrowsAsync<CaughtableException>(() => db.UnitOfWork.CommitAsync())).Message);
+        db.Context.ChangeTracker.Clear();
+        Assert.Equal([1, 2, 7], (await repository.GetAllAsync(default)).Select(x => x.Id).Order());
     }
 
     [Fact]

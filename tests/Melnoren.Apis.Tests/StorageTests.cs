@@ -87,6 +87,27 @@ public class StorageTests
         await minio.DeleteAsync(versioned, "q3.txt", first);
         await AssertMissingAsync(() => minio.DownloadAsync(versioned, "q3.txt", first));
         Assert.Equal(Second, (await minio.DownloadAsync(versioned, "q3.txt")).ToArray());
+
+        // With ssl on, the client speaks TLS: its first byte opens a handshake record.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        await using var secure = await TestHost.StartAsync(new()
+        {
+            ["minio:url"] = $"127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}",
+            ["minio:access"] = "test",
+            ["minio:secret"] = "test",
+            ["minio:bucket"] = plain,
+            ["minio:ssl"] = "true"
+        });
+        var download = secure.Services.GetRequiredService<IMinioStorageProvider>().DownloadAsync(plain, "q3.txt");
+        using (var socket = await listener.AcceptSocketAsync())
+        {
+            var opening = new byte[1];
+            await socket.ReceiveAsync(opening);
+            Assert.Equal(0x16, opening[0]);
+        }
+        listener.Stop();
+        await Assert.ThrowsAnyAsync<Exception>(() => download);
     }
 
     [Fact]

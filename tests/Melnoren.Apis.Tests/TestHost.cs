@@ -11,7 +11,8 @@ namespace Melnoren.Apis.Tests;
 /// </summary>
 public static class TestHost
 {
-    public static async Task<WebApplication> StartAsync(Dictionary<string, string?> settings, string environment = "Development")
+    public static async Task<WebApplication> StartAsync(Dictionary<string, string?> settings, string environment = "Development",
+        Action<WebApplication>? configure = null)
     {
         // The test assembly stands for the service's own, so MVC finds the library's controllers
         // through its reference, as it does for a real service.
@@ -26,6 +27,7 @@ public static class TestHost
         builder.UseMelnoren();
 
         var app = builder.Build();
+        configure?.Invoke(app);
         app.UseMelnoren();
         await app.StartAsync();
         return app;

@@ -3,6 +3,7 @@ using Melnoren.Commons;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.Extensions.Logging;
 using Microsoft.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
@@ -16,8 +17,9 @@ public class MelnorenResponseFilterAttribute(ILogger<MelnorenResponseFilterAttri
     {
         var start = MelnorenConverts.GetDateTime(context.HttpContext.Items["StartTime"]);
         var headers = context.HttpContext.Request.Headers;
-        // Read before next(), so it is the status as it stands before the result executes.
-        var status = context.HttpContext.Response.StatusCode;
+        // Read before next(): a result that carries its own status, such as NotFound, sets it only
+        // when it executes, so that status is taken from the result.
+        var status = context.Result is IStatusCodeActionResult { StatusCode: { } code } ? code : context.HttpContext.Response.StatusCode;
         var noLog = context.ActionDescriptor.EndpointMetadata.Any(em =>
             em.GetType() == typeof(NoLogAttribute));
         // Logging happens before the result is written to the response.

@@ -157,8 +157,8 @@ namespace Melnoren.Apis.Logs.Middlewares
 
         public static async Task LogResponse(this ILogger logger, HttpResponse response, long duration = 0)
         {
-            // StartNew with an async lambda returns the outer task, so awaiting it does not wait
-            // for the response body read to finish.
+            // StartNew with an async lambda returns a task of a task; Unwrap makes the await last
+            // until the response body has been read and logged.
             await Task.Factory.StartNew(async () =>
             {
                 var tracing = new Dictionary<string, object>
@@ -176,7 +176,7 @@ namespace Melnoren.Apis.Logs.Middlewares
                 tracing.Add("response", new { content, statusCode = response.StatusCode });
 
                 logger.LogJsonInformation(new TracingComponent(tracing));
-            });
+            }).Unwrap();
         }
 
         public static async Task LogException(this ILogger logger, Exception exception)

@@ -2,7 +2,8 @@
  * Stamps each request with a time and, for matched endpoints without NoLogAttribute, logs the
  * request. It then runs the rest of the pipeline with the response body buffered in memory, and
  * HandleException turns any thrown exception into a JSON reply. Finally the buffer is copied to
- * the real body, and the response and elapsed milliseconds are logged when logging is on.
+ * the real body, the response and elapsed milliseconds are logged when logging is on, and the real
+ * body is put back in place.
  */
 using System.Diagnostics;
 using Melnoren.Apis.Logs.Attributes;
@@ -62,6 +63,8 @@ internal class RequestResponseLoggingMiddleware
         }
         catch (Exception ex)
         {
+            // The error reply replaces whatever was written before the exception.
+            responseBody.SetLength(0);
             await HandleException(context, ex);
 
             if (!disabled)
@@ -80,6 +83,9 @@ internal class RequestResponseLoggingMiddleware
             {
                 await _logger.LogResponse(context.Response, watch.ElapsedMilliseconds);
             }
+
+            // The response log reads the buffer, so the real body goes back only after it.
+            context.Response.Body = originalBodyStream;
         }
     }
 

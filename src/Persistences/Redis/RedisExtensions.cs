@@ -35,14 +35,14 @@ internal static class RedisExtensions
             {
                 options.Configuration = redis.Url;
             });
-            // Registered as transient, so each resolution gets a new AsyncLazy wrapping its own
-            // ConnectAsync call. The connection is only attempted when the lazy value is awaited.
-            services.AddTransient(provider =>
+            // Registered as a singleton, so every resolution shares one connection. It is only
+            // attempted when the lazy value is awaited, and a failed attempt is retried by the next.
+            services.AddSingleton(provider =>
             {
                 return new AsyncLazy<IConnectionMultiplexer>(async () =>
                 {
                     return await ConnectionMultiplexer.ConnectAsync(redis.Url);
-                });
+                }, AsyncLazyFlags.RetryOnFailure);
             });
             services.AddHealthChecks().AddRedis(redis);
         }

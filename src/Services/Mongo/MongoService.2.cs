@@ -104,7 +104,7 @@ public class MongoService<TEntity, TView> : MongoService<TEntity>, IBaseService<
 
         var aggregate = CreateEntityAggregate(filter, sortExpression.GetSortDefinition());
 
-        IAsyncCursor<TView> cursor = await ConvertToViewAggreagate(aggregate).ToCursorAsync(token);
+        using IAsyncCursor<TView> cursor = await ConvertToViewAggreagate(aggregate).ToCursorAsync(token);
 
         // Documents are yielded batch by batch as the cursor fetches them, so the full result is
         // never held in memory at once.

@@ -17,10 +17,10 @@ internal class MinioStorageProvider : IMinioStorageProvider
         var access = options.Access;
         var secret = options.Secret;
         // Path-style addressing puts the bucket in the URL path rather than the host name, so a
-        // plain host:port endpoint works.
+        // plain host:port endpoint works; the ssl setting picks HTTPS.
         var config = new AmazonS3Config
         {
-            ServiceURL = $"http://{options.Url}",
+            ServiceURL = $"{(options.Ssl ? "https" : "http")}://{options.Url}",
             ForcePathStyle = true
         };
 
@@ -43,7 +43,7 @@ internal class MinioStorageProvider : IMinioStorageProvider
     public async Task<MemoryStream> DownloadAsync(string bucket, string name, string version = null)
     {
         // A null version fetches the current version of the object.
-        var obj = await _client.GetObjectAsync(new GetObjectRequest
+        using var obj = await _client.GetObjectAsync(new GetObjectRequest
         {
             BucketName = bucket,
             Key = name,

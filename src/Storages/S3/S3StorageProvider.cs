@@ -47,7 +47,7 @@ namespace Melnoren.Apis.Storages.S3
         /// </summary>
         public async Task<MemoryStream> DownloadAsync(string name, string? version = null)
         {
-            var response = await _client.GetObjectAsync(new GetObjectRequest
+            using var response = await _client.GetObjectAsync(new GetObjectRequest
             {
                 BucketName = _options.Bucket,
                 Key = name,

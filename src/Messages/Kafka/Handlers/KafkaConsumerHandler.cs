@@ -69,8 +69,8 @@ internal class KafkaConsumerHandler
                         }
 
                         // If any consumer throws, WhenAll rethrows, the commit is skipped and the
-                        // error is logged. The offset stays uncommitted, so the message can be
-                        // delivered again after a restart or rebalance.
+                        // error is logged. The loop then goes on, and the next message's commit
+                        // moves the group past this one too.
                         await Task.WhenAll(tasks);
                         
                         _client.Commit(message);
@@ -82,7 +82,15 @@ internal class KafkaConsumerHandler
                 }
             }
             
-            _client.Unsubscribe();
-        }, token);
+            try
+            {
+                _client.Unsubscribe();
+            }
+            catch (ObjectDisposedException)
+            {
+                // Close, run when the token cancelled, has already left the group and released
+                // the client.
+            }
+        }, token).Unwrap();
     }
 }

@@ -37,6 +37,9 @@ internal class KafkaConsumerBackgroundService : BackgroundService
         ConcurrentDictionary<KafkaConsumerAttribute, List<Type>> maps = GetMaps();
 
         List<Task> tasks = new();
+
+        // Released once every handler's loop has ended.
+        using var scope = _provider.CreateScope();
         
         foreach ((var attribute, List<Type> consumers) in maps)
         {
@@ -55,7 +58,7 @@ internal class KafkaConsumerBackgroundService : BackgroundService
 
             // Example: two classes both marked with topic "orders" and group "billing" share one
             // map entry, so they get one handler and one client.
-            var instance = new KafkaConsumerHandler(_provider.CreateScope().ServiceProvider, _options, attribute, values);
+            var instance = new KafkaConsumerHandler(scope.ServiceProvider, _options, attribute, values);
             
             var value = _handlers.GetOrAdd(attribute, instance);
 

@@ -1,6 +1,7 @@
 /*
  * Consumes one RabbitMQ queue on a connection opened when the handler is built. Start opens a
- * channel, closes it when the token cancels, and subscribes with auto-acknowledge. Each delivery
+ * channel, closes it and the connection when the token cancels, and subscribes with
+ * auto-acknowledge. Each delivery
  * is decoded as UTF-8 and passed to every consumer concurrently.
  */
 using System.Text;
@@ -35,6 +36,7 @@ internal class RabbitConsumerHandler
             token.Register(() =>
             {
                 channel.Close();
+                _connection.Dispose();
             });
         }
             

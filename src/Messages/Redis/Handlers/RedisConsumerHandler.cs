@@ -1,7 +1,7 @@
 /*
  * Consumes one Redis queue by pairing pub/sub with a list. The channel named after the queue only
- * signals; on each signal one item is popped from the left of the list with the same name and
- * handed to every consumer at once.
+ * signals; on each signal the items are popped one by one from the left of the list with the same
+ * name until it is empty, and each is handed to every consumer at once.
  */
 using Melnoren.Apis.Messages.Redis.Attributes;
 using Microsoft.Extensions.Logging;
@@ -35,21 +35,30 @@ internal class RedisConsumerHandler
             ISubscriber subscriber = connection.GetSubscriber();
             (await subscriber.SubscribeAsync(_attribute.Queue)).OnMessage(async value =>
             {
-                // Only one item is popped per signal. If another subscriber took it first, the pop
-                // is empty and nothing is dispatched.
-                RedisValue message = await database.ListLeftPopAsync(_attribute.Queue);
-                if (message.HasValue)
+                // Each signal drains the list, so items left by missed signals are taken too. If
+                // another subscriber took them first, the pop is empty and nothing is dispatched.
+                RedisValue message;
+                while ((message = await database.ListLeftPopAsync(_attribute.Queue)).HasValue)
                 {
-                    List<Task> tasks = new List<Task>();
-                    foreach (MelnorenConsumer consumer in _consumers) tasks.Add(consumer.ReceiveAsync(_attribute.Queue, message!, token));
-                    await Task.WhenAll(tasks);
+                    try
+                    {
+                        List<Task> tasks = new List<Task>();
+                        foreach (MelnorenConsumer consumer in _consumers) tasks.Add(consumer.ReceiveAsync(_attribute.Queue, message!, token));
+                        await Task.WhenAll(tasks);
+                    }
+                    catch (Exception e)
+                    {
+                        // The item has already left the list; the error is logged and the next
+                        // item is taken.
+                        _logger.LogError($"RedisConsumerHandler consumer exception for {_attribute.Queue} with message {e.Message} and trace {e.StackTrace}");
+                    }
                 }
             });
         }
         catch (Exception e)
         {
-            // This covers only connecting and subscribing; the message callback runs later,
-            // outside this try.
+            // This covers only connecting and subscribing; the message callback runs later and
+            // logs its own errors.
             _logger.LogError($"RedisConsumerHandler consumer exception for {_attribute.Queue} with message {e.Message} and trace {e.StackTrace}");
         }
     }

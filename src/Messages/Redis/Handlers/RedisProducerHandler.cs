@@ -50,9 +50,9 @@ internal class RedisProducerHandler : IRedisProducerHandler, IDisposable
         }
         catch (Exception e)
         {
-            // Failures are logged and swallowed, so the returned task succeeds even when nothing
-            // was stored.
+            // Failures are logged and rethrown, so the caller learns that nothing was stored.
             _logger.LogError($"RedisProducerHandler send exception with message {e.Message} and trace {e.StackTrace}");
+            throw;
         }
     }
 

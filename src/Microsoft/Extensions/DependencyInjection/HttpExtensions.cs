@@ -127,7 +127,7 @@ internal static class HttpExtensions
                     var value = HttpUtility.UrlDecode(entity.ElementAtOrDefault(1)) ?? string.Empty;
                     if (key != default)
                     {
-                        targets.Add(key, value);
+                        targets[key] = targets.TryGetValue(key, out var earlier) ? $"{earlier}|{value}" : value;
                     }
                 }
 
@@ -195,23 +195,23 @@ internal static class HttpExtensions
             {
                 // ignored
             }
-        });
+        }).Unwrap();
     }
 
     internal static string GetSpanExportable(this IHttpContextAccessor accessor) =>
         accessor.HttpContext?.Request == default
             ? string.Empty
-            : accessor.HttpContext.Request.Headers.FirstOrDefault(x => x.Key == "x-span-export").Value.FirstOrDefault() ?? "false";
+            : accessor.HttpContext.Request.Headers["x-span-export"].FirstOrDefault() ?? "false";
 
     internal static string GetSpanCode(this IHttpContextAccessor accessor) =>
         accessor.HttpContext?.Request == default
             ? string.Empty
-            : accessor.HttpContext.Request.Headers.FirstOrDefault(x => x.Key == "x-b3-spanid").Value.FirstOrDefault() ?? accessor.GetCode();
+            : accessor.HttpContext.Request.Headers["x-b3-spanid"].FirstOrDefault() ?? accessor.GetCode();
 
     internal static string GetTraceCode(this IHttpContextAccessor accessor) =>
         accessor.HttpContext?.Request == default
             ? string.Empty
-            : accessor.HttpContext.Request.Headers.FirstOrDefault(x => x.Key == "x-b3-traceid").Value.FirstOrDefault() ?? accessor.GetCode();
+            : accessor.HttpContext.Request.Headers["x-b3-traceid"].FirstOrDefault() ?? accessor.GetCode();
 
     private static string GetCorrelation(this IHttpContextAccessor accessor) =>
         accessor.HttpContext?.TraceIdentifier ?? string.Empty;
@@ -228,5 +228,5 @@ internal static class HttpExtensions
         new[] { "text/plain", "application/xml", "application/xhtml+xml", "text/csv" }.Contains(value);
 
     private static bool IsJsonContent(this string value) =>
-        new[] { "text/json", "application/json", "application/json-patch+json", "application/*+json" }.Contains(value);
+        new[] { "text/json", "application/json", "application/json-patch+json", "application/*+json" }.Contains(value) || value.EndsWith("+json");
 }

@@ -31,15 +31,19 @@ internal static class ServiceExtensions
 
     private static void RegisterServices(IServiceCollection services, TypeInfo implementation, IEnumerable<TypeInfo> abstractions)
     {
+        // One instance of the implementation answers every interface it is registered under.
+        services.AddSingleton(implementation, provider =>
+            ActivatorUtilities.CreateInstance(provider, implementation));
+
         foreach (var abstraction in abstractions)
         {
             services.AddSingleton(abstraction, provider =>
-                ActivatorUtilities.CreateInstance(provider, implementation));
+                provider.GetRequiredService(implementation));
 
             foreach (var impl in abstraction.ImplementedInterfaces.Where(x => x.IsBasedOn(typeof(IBaseService<>)) && x.IsInterface))
             {
                 services.AddSingleton(impl, provider =>
-                    ActivatorUtilities.CreateInstance(provider, implementation));
+                    provider.GetRequiredService(implementation));
             }
         }
     }

@@ -586,7 +586,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
         // into UncaughtableException below.
         var service = _provider.GetService<TService>();
         if (service is null)
-            throw new UncaughtableException($"{typeof(T)}");
+            throw new UncaughtableException($"{typeof(TService)}");
 
         return service;
     }

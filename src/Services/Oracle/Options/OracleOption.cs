@@ -18,9 +18,9 @@ namespace Melnoren.Apis.Services.Oracle.Options
             var user = configuration["database:dborclw4user"] ?? configuration.GetValue<string>("OrclDbW4ConnectionInfo:UserID");
             var pass = configuration["database:dborclw4password"] ?? configuration.GetValue<string>("OrclDbW4ConnectionInfo:Password");
             // The credentials are appended straight after the section's ConnectionString, so that
-            // string has to end with a separator. An interpolated string is never null, so Url is
-            // never empty here and IsConfigured is always true.
-            Url = $"{configurationSection.GetValue<string>("ConnectionString")}User Id={user};Password={pass}" ?? string.Empty;
+            // string has to end with a separator. Without a ConnectionString, Url stays empty and
+            // IsConfigured is false.
+            Url = configurationSection.GetValue<string>("ConnectionString") is { } connectionString ? $"{connectionString}User Id={user};Password={pass}" : string.Empty;
             System.Console.WriteLine("URL ORACLE: " + configurationSection.GetValue<string>("ConnectionString"));
         }
 

@@ -39,10 +39,14 @@ namespace Melnoren.Apis.Services.Oracle.UnitOfWork
         {
             try
             {
-                // Each call starts a new transaction and overwrites the stored one.
-                await BeginTransactionAsync(cancellationToken);
+                // A transaction begun through BeginTransactionAsync is the one committed; without
+                // one, a new transaction is begun here. Either way it is released once committed.
+                if (_transaction == null)
+                    await BeginTransactionAsync(cancellationToken);
                 await _dbContext.SaveChangesAsync(cancellationToken);
                 await _transaction.CommitAsync(cancellationToken);
+                await _transaction.DisposeAsync();
+                _transaction = null;
             }
             catch (Exception ex)
             {
@@ -56,10 +60,12 @@ namespace Melnoren.Apis.Services.Oracle.UnitOfWork
 
         public async Task RollbackAsync(CancellationToken cancellationToken = default)
         {
-            // Does nothing when no transaction has been started.
+            // Does nothing when no transaction has been started; a rolled back one is released.
             if (_transaction != null)
             {
                 await _transaction.RollbackAsync(cancellationToken);
+                await _transaction.DisposeAsync();
+                _transaction = null;
             }
         }
 

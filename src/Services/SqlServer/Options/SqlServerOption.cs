@@ -17,8 +17,8 @@ namespace Melnoren.Apis.Services.SqlServer.Options
             var defaultPassword = configuration["database:dbfarmpassword"] ?? "<db-password>";
             // Credentials are appended straight after the configured string, so the string must
             // end with ';'. For example, "Server=s;Database=d;" becomes "Server=s;Database=d;User
-            // Id=u;Password=p".
-            this.Url = $"{configurationSection.GetValue<string>("ConnectionString")}User Id={defaultUser};Password={defaultPassword}" ?? string.Empty;
+            // Id=u;Password=p". Without a ConnectionString, Url stays empty.
+            this.Url = configurationSection.GetValue<string>("ConnectionString") is { } connectionString ? $"{connectionString}User Id={defaultUser};Password={defaultPassword}" : string.Empty;
             Console.WriteLine("URL SQL: " + configurationSection.GetValue<string>("ConnectionString"));
         }
         public string Url { get; set; }

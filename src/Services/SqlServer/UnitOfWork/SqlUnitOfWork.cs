@@ -23,8 +23,8 @@ namespace Melnoren.Apis.Services.SqlServer.UnitOfWork
         }
 
         /// <summary>
-        /// Saves without opening a transaction; on failure RollbackAsync needs a transaction
-        /// already begun.
+        /// Saves without opening a transaction; on failure only a transaction already begun is
+        /// rolled back.
         /// </summary>
         public async Task CommitAsync(CancellationToken cancellationToken = default)
         {
@@ -40,15 +40,19 @@ namespace Melnoren.Apis.Services.SqlServer.UnitOfWork
         }
 
         /// <summary>
-        /// Opens its own transaction, so callers must not have begun one first.
+        /// Commits the transaction begun through BeginTransactionAsync, or opens its own when none
+        /// is open, and releases it once committed.
         /// </summary>
         public async Task CommitTransactionAsync(CancellationToken cancellationToken = default)
         {
             try
             {
-                await BeginTransactionAsync(cancellationToken);
+                if (_transaction == null)
+                    await BeginTransactionAsync(cancellationToken);
                 await _dbContext.SaveChangesAsync(cancellationToken);
                 await _transaction!.CommitAsync(cancellationToken);
+                await _transaction.DisposeAsync();
+                _transaction = null;
             }
             catch (Exception ex)
             {
@@ -58,11 +62,16 @@ namespace Melnoren.Apis.Services.SqlServer.UnitOfWork
         }
 
         /// <summary>
-        /// Requires BeginTransactionAsync to have run; otherwise throws.
+        /// Does nothing when no transaction has been started; a rolled back one is released.
         /// </summary>
         public async Task RollbackAsync(CancellationToken cancellationToken = default)
         {
-            await _transaction!.RollbackAsync(cancellationToken);
+            if (_transaction != null)
+            {
+                await _transaction.RollbackAsync(cancellationToken);
+                await _transaction.DisposeAsync();
+                _transaction = null;
+            }
         }
 
         public void Dispose()
