@@ -1,8 +1,7 @@
 /*
  * Consumes one RabbitMQ queue on a connection opened when the handler is built. Start opens a
  * channel, closes it and the connection when the token cancels, and subscribes with
- * auto-acknowledge. Each delivery
- * is decoded as UTF-8 and passed to every consumer concurrently.
+ * auto-acknowledge. Each delivery is decoded as UTF-8 and passed to every consumer concurrently.
  */
 using System.Text;
 using Melnoren.Apis.Messages.Rabbit.Attributes;
