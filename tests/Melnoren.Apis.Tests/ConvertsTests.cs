@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Http;
 namespace Melnoren.Apis.Tests;
 
 /// <summary>
-/// Job 21: the file, stream and content conversions give back what went in.
+/// The file, stream and content conversions give back what went in.
 /// </summary>
 public class ConvertsTests
 {

@@ -4,7 +4,7 @@ using Newtonsoft.Json.Linq;
 namespace Melnoren.Apis.Tests;
 
 /// <summary>
-/// Job 4: the categories controller of the example, a BaseController over a MongoService.
+/// The categories controller of the example, a BaseController over a MongoService.
 /// </summary>
 [Collection("example")]
 public class CrudTests(ExampleFixture example)

@@ -3,7 +3,7 @@ using Newtonsoft.Json.Linq;
 namespace Melnoren.Apis.Tests;
 
 /// <summary>
-/// Job 2: one health entry per configured backend, Healthy while it answers.
+/// One health entry per configured backend, Healthy while it answers.
 /// </summary>
 [Collection("example")]
 public class HealthTests

@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 namespace Melnoren.Apis.Tests;
 
 /// <summary>
-/// Job 10: the example's typed client of its categories endpoints, configured by "http:categories".
+/// The example's typed client of its categories endpoints, configured by "http:categories".
 /// </summary>
 [Collection("example")]
 public class HttpClientTests(ExampleFixture example)

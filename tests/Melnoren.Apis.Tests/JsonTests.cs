@@ -10,7 +10,7 @@ using Newtonsoft.Json.Linq;
 namespace Melnoren.Apis.Tests;
 
 /// <summary>
-/// Job 9: the JSON settings UseMelnoren gives MVC and JsonConvert, DateOnly from the route, and XML.
+/// The JSON settings UseMelnoren gives MVC and JsonConvert, DateOnly from the route, and XML.
 /// </summary>
 [Collection("example")]
 public class JsonTests(ExampleFixture example)

@@ -12,8 +12,8 @@ using Newtonsoft.Json.Linq;
 namespace Melnoren.Apis.Tests;
 
 /// <summary>
-/// Job 7: the request, response and exception lines of controller requests, and job 8: the
-/// answer an exception gets.
+/// The request, response and exception lines of controller requests, and the answer an exception
+/// gets.
 /// </summary>
 [Collection("example")]
 public class LoggingTests(ExampleFixture example)

@@ -10,8 +10,8 @@ using StackExchange.Redis;
 namespace Melnoren.Apis.Tests;
 
 /// <summary>
-/// Jobs 11 to 14: the example's producer sends each product write to Kafka, RabbitMQ and Redis,
-/// where its consumers take it; and the distributed cache.
+/// The example's producer sends each product write to Kafka, RabbitMQ and Redis, where its
+/// consumers take it; and the distributed cache.
 /// </summary>
 [Collection("example")]
 public class MessageTests(ExampleFixture example)

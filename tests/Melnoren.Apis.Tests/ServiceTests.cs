@@ -9,8 +9,8 @@ using MongoDB.Driver;
 namespace Melnoren.Apis.Tests;
 
 /// <summary>
-/// Job 6: the public calls of MongoService, as a service's own code makes them, on services built
-/// by the container the way the library builds them.
+/// The public calls of MongoService, as a service's own code makes them, on services built by the
+/// container the way the library builds them.
 /// </summary>
 public sealed class ServiceTests : IAsyncLifetime
 {

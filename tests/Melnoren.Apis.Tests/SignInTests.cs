@@ -4,7 +4,7 @@ using Newtonsoft.Json.Linq;
 namespace Melnoren.Apis.Tests;
 
 /// <summary>
-/// Job 20: the example's product writes need a token of the realm in its "keycloak" section.
+/// The example's product writes need a token of the realm in its "keycloak" section.
 /// </summary>
 [Collection("example")]
 public class SignInTests(ExampleFixture example)

@@ -63,8 +63,8 @@ public class OrclOrder : OracleBaseEntity
 }
 
 /// <summary>
-/// Jobs 18 and 19: the SQL Server and Oracle registrations of UseMelnoren, and their repositories
-/// and units of work run on SQLite in place of the servers.
+/// The SQL Server and Oracle registrations of UseMelnoren, and their repositories and units of
+/// work run on SQLite in place of the servers.
 /// </summary>
 public class SqlTests
 {

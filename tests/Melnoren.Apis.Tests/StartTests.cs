@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 namespace Melnoren.Apis.Tests;
 
 /// <summary>
-/// Job 1: a service started with the two UseMelnoren calls and only a few settings.
+/// A service started with the two UseMelnoren calls and only a few settings.
 /// </summary>
 [Collection("example")]
 public class StartTests(ExampleFixture example)

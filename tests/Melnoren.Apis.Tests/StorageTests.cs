@@ -15,8 +15,8 @@ using Typesense.Setup;
 namespace Melnoren.Apis.Tests;
 
 /// <summary>
-/// Jobs 15, 16 and 17: S3 and Minio storage, and the Elasticsearch, OpenSearch and Typesense
-/// clients, against the servers whose addresses run.sh exports.
+/// S3 and Minio storage, and the Elasticsearch, OpenSearch and Typesense clients, against the
+/// servers whose addresses run.sh exports.
 /// </summary>
 public class StorageTests
 {

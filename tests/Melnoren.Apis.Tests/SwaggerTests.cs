@@ -4,7 +4,7 @@ using Newtonsoft.Json.Linq;
 namespace Melnoren.Apis.Tests;
 
 /// <summary>
-/// Job 3: the API documents of the example, and the settings that shape them.
+/// The API documents of the example, and the settings that shape them.
 /// </summary>
 [Collection("example")]
 public class SwaggerTests(ExampleFixture example)

@@ -3,7 +3,7 @@ using Newtonsoft.Json.Linq;
 namespace Melnoren.Apis.Tests;
 
 /// <summary>
-/// Job 5: the products controller of the example answers with views that join the category.
+/// The products controller of the example answers with views that join the category.
 /// </summary>
 [Collection("example")]
 public class ViewTests(ExampleFixture example)
