@@ -37,12 +37,12 @@ internal class KafkaOptions
     {
         // Parsing is case-sensitive: "Ssl" gives SecurityProtocol.Ssl, but "ssl" or unknown text
         // falls back to SaslPlaintext. GetSaslMechanism falls back to Plain in the same way.
-        return Enum.TryParse(Protocol, out SecurityProtocol sec) ? sec : SecurityProtocol.SaslPlaintext;
+        return Enum.TryParse(Protocol, out SecurityProtocol protocol) ? protocol : SecurityProtocol.SaslPlaintext;
     }
 
     public SaslMechanism GetSaslMechanism()
     {
-        return Enum.TryParse(Mechanism, out SaslMechanism sas) ? sas : SaslMechanism.Plain;
+        return Enum.TryParse(Mechanism, out SaslMechanism mechanism) ? mechanism : SaslMechanism.Plain;
     }
 
     public ProducerConfig GetProducerConfig()

@@ -12,7 +12,6 @@ using Melnoren.Apis.Messages.Rabbit.Options;
 
 namespace Melnoren.Apis.Messages.Rabbit.Services;
 
-#pragma warning disable CS0649
 internal class RabbitConsumerBackgroundService : BackgroundService
 {
     private readonly IServiceProvider _provider;
@@ -30,30 +29,30 @@ internal class RabbitConsumerBackgroundService : BackgroundService
     
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        ConcurrentDictionary<RabbitConsumerAttribute, List<Type>> generic = GetMaps();
+        ConcurrentDictionary<RabbitConsumerAttribute, List<Type>> maps = GetMaps();
         
-        List<Task> tasksRabbit = new List<Task>();
-        foreach ((RabbitConsumerAttribute key, List<Type> consumers) in generic)
+        List<Task> tasks = new List<Task>();
+        foreach ((RabbitConsumerAttribute key, List<Type> consumers) in maps)
         {
             List<MelnorenConsumer> instances = new List<MelnorenConsumer>();
             foreach (Type consumer in consumers) if (ActivatorUtilities.GetServiceOrCreateInstance(_provider, consumer) is MelnorenConsumer instance) instances.Add(instance);
             // Constructing the handler opens a broker connection right away. If that throws,
             // ExecuteAsync fails before any later queue starts.
-            RabbitConsumerHandler handlerPriority = new RabbitConsumerHandler(_options, key, instances);
-            RabbitConsumerHandler priority = _runtimes.GetOrAdd(key, handlerPriority);
-            tasksRabbit.Add(priority.Start(stoppingToken));
+            RabbitConsumerHandler handler = new RabbitConsumerHandler(_options, key, instances);
+            RabbitConsumerHandler runtime = _runtimes.GetOrAdd(key, handler);
+            tasks.Add(runtime.Start(stoppingToken));
         }
 
         // Each Start returns right after BasicConsume, so this completes quickly while deliveries
         // keep arriving on the channels.
-        await Task.WhenAll(tasksRabbit);
+        await Task.WhenAll(tasks);
     }
     
     private static ConcurrentDictionary<RabbitConsumerAttribute, List<Type>> GetMaps()
     {
         Assembly? assembly = Assembly.GetEntryAssembly();
-        ConcurrentDictionary<RabbitConsumerAttribute, List<Type>> generic = new ConcurrentDictionary<RabbitConsumerAttribute, List<Type>>();
-        if (assembly is null) return generic;
+        ConcurrentDictionary<RabbitConsumerAttribute, List<Type>> maps = new ConcurrentDictionary<RabbitConsumerAttribute, List<Type>>();
+        if (assembly is null) return maps;
         List<TypeInfo> consumers = assembly.DefinedTypes.Where(x => x.IsBasedOn(typeof(MelnorenConsumer<>)) && x.HasAttribute<RabbitConsumerAttribute>()).ToList();
 
         foreach (TypeInfo consumer in consumers)
@@ -61,9 +60,9 @@ internal class RabbitConsumerBackgroundService : BackgroundService
             IEnumerable<RabbitConsumerAttribute> attributes = consumer.GetCustomAttributes<RabbitConsumerAttribute>();
             // A class with several attributes is added to several groups and receives messages
             // from each of those queues.
-            foreach (RabbitConsumerAttribute attribute in attributes) generic.GetOrAdd(attribute, new List<Type>()).Add(consumer);
+            foreach (RabbitConsumerAttribute attribute in attributes) maps.GetOrAdd(attribute, new List<Type>()).Add(consumer);
         }
 
-        return generic;
+        return maps;
     }
 }

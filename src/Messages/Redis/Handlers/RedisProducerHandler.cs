@@ -36,7 +36,7 @@ internal class RedisProducerHandler : IRedisProducerHandler, IDisposable
         Dispose(false);
     }
     
-    public async Task SendAsync(string queue, string message, CancellationToken _ = default)
+    public async Task SendAsync(string queue, string message, CancellationToken token = default)
     {
         try
         {

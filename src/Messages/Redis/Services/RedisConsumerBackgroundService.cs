@@ -11,7 +11,6 @@ using Melnoren.Apis.Messages.Redis.Handlers;
 
 namespace Melnoren.Apis.Messages.Redis.Services;
 
-#pragma warning disable CS0649
 internal class RedisConsumerBackgroundService : BackgroundService
 {
     private readonly IServiceProvider _provider;
@@ -25,41 +24,41 @@ internal class RedisConsumerBackgroundService : BackgroundService
     
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        ConcurrentDictionary<RedisConsumerAttribute, List<Type>> generic = GetMaps();
+        ConcurrentDictionary<RedisConsumerAttribute, List<Type>> maps = GetMaps();
         
-        List<Task> tasksPriority = new List<Task>();
-        foreach ((RedisConsumerAttribute key, List<Type> consumers) in generic)
+        List<Task> tasks = new List<Task>();
+        foreach ((RedisConsumerAttribute key, List<Type> consumers) in maps)
         {
             List<MelnorenConsumer> instances = new List<MelnorenConsumer>();
             // GetServiceOrCreateInstance returns a registered service or builds one by constructor
             // injection. Anything that is not a MelnorenConsumer is skipped without notice.
             foreach (Type consumer in consumers) if (ActivatorUtilities.GetServiceOrCreateInstance(_provider, consumer) is MelnorenConsumer instance) instances.Add(instance);
-            RedisConsumerHandler handlerPriority = new RedisConsumerHandler(_provider, key, instances);
+            RedisConsumerHandler handler = new RedisConsumerHandler(_provider, key, instances);
             // GetOrAdd keeps a handler already stored for the queue, so a repeated run does not
             // replace it.
-            RedisConsumerHandler priority = _runtimes.GetOrAdd(key, handlerPriority);
-            tasksPriority.Add(priority.Start(stoppingToken));
+            RedisConsumerHandler runtime = _runtimes.GetOrAdd(key, handler);
+            tasks.Add(runtime.Start(stoppingToken));
         }
 
         // Each Start returns once its subscription is set up, so this await ends early while
         // messages keep arriving through the subscription callbacks.
-        await Task.WhenAll(tasksPriority);
+        await Task.WhenAll(tasks);
     }
     
     private static ConcurrentDictionary<RedisConsumerAttribute, List<Type>> GetMaps()
     {
         Assembly? assembly = Assembly.GetEntryAssembly();
-        ConcurrentDictionary<RedisConsumerAttribute, List<Type>> generic = new ConcurrentDictionary<RedisConsumerAttribute, List<Type>>();
-        if (assembly is null) return generic;
+        ConcurrentDictionary<RedisConsumerAttribute, List<Type>> maps = new ConcurrentDictionary<RedisConsumerAttribute, List<Type>>();
+        if (assembly is null) return maps;
         List<TypeInfo> consumers = assembly.DefinedTypes.Where(x => x.IsBasedOn(typeof(MelnorenConsumer<>)) && x.HasAttribute<RedisConsumerAttribute>()).ToList();
 
         foreach (TypeInfo consumer in consumers)
         {
             IEnumerable<RedisConsumerAttribute> attributes = consumer.GetCustomAttributes<RedisConsumerAttribute>();
             // A class with several attributes joins several groups, one per queue.
-            foreach (RedisConsumerAttribute attribute in attributes) generic.GetOrAdd(attribute, new List<Type>()).Add(consumer);
+            foreach (RedisConsumerAttribute attribute in attributes) maps.GetOrAdd(attribute, new List<Type>()).Add(consumer);
         }
 
-        return generic;
+        return maps;
     }
 }
