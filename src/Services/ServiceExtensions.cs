@@ -32,13 +32,13 @@ namespace Melnoren.Apis.Services
             // interface may be registered repeatedly with the last one winning.
             services.AddSingleton(implementation, provider => ActivatorUtilities.CreateInstance(provider, implementation));
 
-            foreach (var info in abstractions)
+            foreach (var abstraction in abstractions)
             {
-                services.AddSingleton(info, provider => provider.GetRequiredService(implementation));
+                services.AddSingleton(abstraction, provider => provider.GetRequiredService(implementation));
 
-                foreach (var inter in info.ImplementedInterfaces.Where(x => x.IsBasedOn(typeof(IBaseService<>)) && x.IsInterface))
+                foreach (var baseInterface in abstraction.ImplementedInterfaces.Where(x => x.IsBasedOn(typeof(IBaseService<>)) && x.IsInterface))
                 {
-                    services.AddSingleton(inter, provider => provider.GetRequiredService(implementation));
+                    services.AddSingleton(baseInterface, provider => provider.GetRequiredService(implementation));
                 }
             }
         }

@@ -105,55 +105,39 @@ internal static class HttpExtensions
             case JsonStringContent json:
                 return new HttpTracingContent { Content = JToken.Parse(json.GetJson()) };
             case StringContent { Headers: { ContentType.MediaType: { } mediaType } } text when mediaType.IsJsonContent():
-                {
-                    var pivot = new HttpTracingContent();
-                    pivot.Content = JToken.Parse(await text.ReadAsStringAsync());
-                    return pivot;
-                }
+                return new HttpTracingContent { Content = JToken.Parse(await text.ReadAsStringAsync()) };
             case StringContent text:
-                {
-                    var pivot = new HttpTracingContent();
-                    pivot.Content = await text.ReadAsStringAsync();
-                    return pivot;
-                }
+                return new HttpTracingContent { Content = await text.ReadAsStringAsync() };
             case FormUrlEncodedContent form:
-                var pattern = await form.ReadAsStringAsync();
-                var items = pattern.Split('&');
-                var targets = new Dictionary<string, string>();
-                foreach (var x in items)
+                var body = await form.ReadAsStringAsync();
+                var pairs = body.Split('&');
+                var properties = new Dictionary<string, string>();
+                foreach (var x in pairs)
                 {
-                    var entity = x.Split('=');
-                    var key = HttpUtility.UrlDecode(entity.ElementAtOrDefault(0));
-                    var value = HttpUtility.UrlDecode(entity.ElementAtOrDefault(1)) ?? string.Empty;
+                    var pair = x.Split('=');
+                    var key = HttpUtility.UrlDecode(pair.ElementAtOrDefault(0));
+                    var value = HttpUtility.UrlDecode(pair.ElementAtOrDefault(1)) ?? string.Empty;
                     if (key != default)
                     {
-                        targets[key] = targets.TryGetValue(key, out var earlier) ? $"{earlier}|{value}" : value;
+                        properties[key] = properties.TryGetValue(key, out var earlier) ? $"{earlier}|{value}" : value;
                     }
                 }
 
-                return new HttpTracingContent { Content = targets };
+                return new HttpTracingContent { Content = properties };
             case ReadOnlyMemoryContent or StreamContent or ByteArrayContent:
                 return new HttpTracingContent { Content = "<binary>" };
             case MultipartContent multipart:
-                var headers = new List<HttpTracingContent>();
+                var parts = new List<HttpTracingContent>();
                 foreach (var x in multipart)
                 {
-                    headers.Add(await x.GetTracingContentAsync());
+                    parts.Add(await x.GetTracingContentAsync());
                 }
 
-                return new HttpTracingContent { Content = headers };
+                return new HttpTracingContent { Content = parts };
             case { Headers: { ContentType.MediaType: { } mediaType } } when mediaType.IsJsonContent():
-                {
-                    var pivot = new HttpTracingContent();
-                    pivot.Content = JToken.Parse(await content.ReadAsStringAsync());
-                    return pivot;
-                }
+                return new HttpTracingContent { Content = JToken.Parse(await content.ReadAsStringAsync()) };
             case { Headers: { ContentType.MediaType: { } mediaType } } when mediaType.IsTextContent():
-                {
-                    var pivot = new HttpTracingContent();
-                    pivot.Content = await content.ReadAsStringAsync();
-                    return pivot;
-                }
+                return new HttpTracingContent { Content = await content.ReadAsStringAsync() };
             default:
                 return new HttpTracingContent { Content = "<binary>" };
         }
@@ -171,7 +155,7 @@ internal static class HttpExtensions
         {
             try
             {
-                var x = new Dictionary<string, object>
+                var message = new Dictionary<string, object>
                 {
                     {
                         "message", new
@@ -184,11 +168,11 @@ internal static class HttpExtensions
                 };
                 if (response.IsSuccessStatusCode)
                 {
-                    logger.LogJsonInformation(new TracingComponent(x));
+                    logger.LogJsonInformation(new TracingComponent(message));
                 }
                 else
                 {
-                    logger.LogJsonWarning(new TracingComponent(x));
+                    logger.LogJsonWarning(new TracingComponent(message));
                 }
             }
             catch

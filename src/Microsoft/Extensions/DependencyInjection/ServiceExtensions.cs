@@ -40,9 +40,9 @@ internal static class ServiceExtensions
             services.AddSingleton(abstraction, provider =>
                 provider.GetRequiredService(implementation));
 
-            foreach (var impl in abstraction.ImplementedInterfaces.Where(x => x.IsBasedOn(typeof(IBaseService<>)) && x.IsInterface))
+            foreach (var baseInterface in abstraction.ImplementedInterfaces.Where(x => x.IsBasedOn(typeof(IBaseService<>)) && x.IsInterface))
             {
-                services.AddSingleton(impl, provider =>
+                services.AddSingleton(baseInterface, provider =>
                     provider.GetRequiredService(implementation));
             }
         }
