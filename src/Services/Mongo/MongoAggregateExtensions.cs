@@ -28,21 +28,21 @@ namespace Melnoren.Apis.Services.Mongo
 
             return new MelnorenDelegatedPipelineStageDefinition<TInput, TOutput>(
             "$lookup",
-            (inputSerializer, sr, linqProvider) =>
+            (inputSerializer, registry, linqProvider) =>
             {
                 // The foreign serializer falls back to the input serializer only when it is
                 // already typed for TProperty. Otherwise it comes from the registry.
-                IBsonSerializer<TProperty> foreignSerializer = options.ForeignSerializer ?? inputSerializer as IBsonSerializer<TProperty> ?? sr.GetSerializer<TProperty>();
+                IBsonSerializer<TProperty> foreignSerializer = options.ForeignSerializer ?? inputSerializer as IBsonSerializer<TProperty> ?? registry.GetSerializer<TProperty>();
 
                 // Limit is added at render time and reassigns the captured definition, so each
                 // render appends one more $limit stage.
-                if (definition is null is not true && single)
+                if (definition is not null && single)
                     definition = definition.Limit<TProperty, TProperty>(1);
 
                 // A null definition yields an empty pipeline array, which joins on the fields
                 // alone.
                 BsonArray pipelineArray = definition == null ? new() : new(definition
-                    .Render(foreignSerializer, sr, linqProvider).Documents);
+                    .Render(foreignSerializer, registry, linqProvider).Documents);
 
                 // The output is deserialized with the registered TOutput serializer. The joined
                 // field is therefore read as whatever shape TView declares.
@@ -56,7 +56,7 @@ namespace Melnoren.Apis.Services.Mongo
                         { "as", @as },
                         { "pipeline", pipelineArray }
                     }),
-                    sr.GetSerializer<TOutput>());
+                    registry.GetSerializer<TOutput>());
             });
         }
 
@@ -138,14 +138,14 @@ namespace Melnoren.Apis.Services.Mongo
             if (propertyInfo?.GetCustomAttribute<ReferenceForAttribute>() is not ReferenceForAttribute attribute)
                 return definition;
 
-            PipelineDefinition<TProperty, TProperty> _definition = new EmptyPipelineDefinition<TProperty>();
+            PipelineDefinition<TProperty, TProperty> foreignDefinition = new EmptyPipelineDefinition<TProperty>();
 
             if (action is not null)
-                _definition = action.Invoke(_definition);
+                foreignDefinition = action.Invoke(foreignDefinition);
 
             var options = new AggregateUnwindOptions<BsonDocument> { PreserveNullAndEmptyArrays = preserve };
 
-            var lookupPipeline = CreateLookupPipeline<TView, TView, TProperty>(attribute.Collection, attribute.Local, attribute.Foreign, attribute.As, _definition, single);
+            var lookupPipeline = CreateLookupPipeline<TView, TView, TProperty>(attribute.Collection, attribute.Local, attribute.Foreign, attribute.As, foreignDefinition, single);
 
             // The BsonDocument coming out of the unwind is re-typed back to TView.
             return definition
@@ -165,14 +165,14 @@ namespace Melnoren.Apis.Services.Mongo
             if (propertyInfo?.GetCustomAttribute<ReferenceForAttribute>() is not ReferenceForAttribute attribute)
                 return definition;
 
-            PipelineDefinition<TProperty, TProperty> _definition = new EmptyPipelineDefinition<TProperty>();
+            PipelineDefinition<TProperty, TProperty> foreignDefinition = new EmptyPipelineDefinition<TProperty>();
 
             if (action is not null)
-                _definition = action.Invoke(_definition).As<TProperty, BsonDocument, TProperty>();
+                foreignDefinition = action.Invoke(foreignDefinition).As<TProperty, BsonDocument, TProperty>();
 
             var options = new AggregateUnwindOptions<BsonDocument> { PreserveNullAndEmptyArrays = preserve };
 
-            var lookupPipeline = CreateLookupPipeline<TView, TView, TProperty>(attribute.Collection, attribute.Local, attribute.Foreign, attribute.As, _definition, single);
+            var lookupPipeline = CreateLookupPipeline<TView, TView, TProperty>(attribute.Collection, attribute.Local, attribute.Foreign, attribute.As, foreignDefinition, single);
 
             return definition
                 .AppendStage(lookupPipeline)
@@ -241,12 +241,12 @@ namespace Melnoren.Apis.Services.Mongo
             if (propertyInfo?.GetCustomAttribute<ReferenceForAttribute>() is not ReferenceForAttribute attribute)
                 return definition;
 
-            PipelineDefinition<TProperty, TProperty> _definition = new EmptyPipelineDefinition<TProperty>();
+            PipelineDefinition<TProperty, TProperty> foreignDefinition = new EmptyPipelineDefinition<TProperty>();
 
             if (action is not null)
-                _definition = action.Invoke(_definition);
+                foreignDefinition = action.Invoke(foreignDefinition);
 
-            var lookupPipeline = CreateLookupPipeline<TView, TView, TProperty>(attribute.Collection, attribute.Local, attribute.Foreign, attribute.As, _definition, false);
+            var lookupPipeline = CreateLookupPipeline<TView, TView, TProperty>(attribute.Collection, attribute.Local, attribute.Foreign, attribute.As, foreignDefinition, false);
 
             return definition
                 .AppendStage(lookupPipeline);
@@ -263,12 +263,12 @@ namespace Melnoren.Apis.Services.Mongo
             if (propertyInfo?.GetCustomAttribute<ReferenceForAttribute>() is not ReferenceForAttribute attribute)
                 return definition;
 
-            PipelineDefinition<TProperty, TProperty> _definition = new EmptyPipelineDefinition<TProperty>();
+            PipelineDefinition<TProperty, TProperty> foreignDefinition = new EmptyPipelineDefinition<TProperty>();
 
             if (action is not null)
-                _definition = action.Invoke(_definition).As<TProperty, BsonDocument, TProperty>();
+                foreignDefinition = action.Invoke(foreignDefinition).As<TProperty, BsonDocument, TProperty>();
 
-            var lookupPipeline = CreateLookupPipeline<TView, TView, TProperty>(attribute.Collection, attribute.Local, attribute.Foreign, attribute.As, _definition, false);
+            var lookupPipeline = CreateLookupPipeline<TView, TView, TProperty>(attribute.Collection, attribute.Local, attribute.Foreign, attribute.As, foreignDefinition, false);
 
             return definition
                 .AppendStage(lookupPipeline);

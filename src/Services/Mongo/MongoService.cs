@@ -58,14 +58,14 @@ namespace Melnoren.Apis.Services.Mongo
 
         #endregion
 
-        #region ISortHandler
+        #region ISortExpression
         public ISortExpression<TEntity> CreateSortExpression()
         {
             return new MongoSortExpression<TEntity>();
         }
         #endregion
 
-        #region IUpdateHandler
+        #region IUpdateExpression
         public IUpdateExpression<TEntity> CreateUpdateExpression()
         {
             return new MongoUpdateExpression<TEntity>(_provider);

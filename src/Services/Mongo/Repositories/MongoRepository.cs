@@ -492,16 +492,16 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
     public async Task CreateIndex(
         string name,
         IndexKeysDefinition<T> definition,
-        bool spare = false,
+        bool sparse = false,
         CancellationToken token = default)
     {
-        // The parameter spare sets Sparse, which leaves documents that lack the indexed field out
+        // The parameter sparse sets Sparse, which leaves documents that lack the indexed field out
         // of the index. Creating an index that already exists under the same name and keys changes
         // nothing, but the same name with different keys makes the server raise an error.
         var options = new CreateIndexOptions
         {
             Name = name,
-            Sparse = spare
+            Sparse = sparse
         };
 
         await _collection.Indexes
@@ -513,36 +513,36 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
     {
         // Every index built by this overload is non-sparse; use the overload that takes a sparse
         // flag per tuple to choose.
-        var options = new List<CreateIndexModel<T>>();
+        var models = new List<CreateIndexModel<T>>();
         foreach (var (name, definition) in definitions)
         {
-            var opt = new CreateIndexOptions
+            var options = new CreateIndexOptions
             {
                 Name = name,
                 Sparse = false
             };
-            options.Add(new CreateIndexModel<T>(definition, opt));
+            models.Add(new CreateIndexModel<T>(definition, options));
         }
 
         // All the index models go to the server in one call.
-        await _collection.Indexes.CreateManyAsync(options, token);
+        await _collection.Indexes.CreateManyAsync(models, token);
     }
     public async Task CreateIndexes(
         List<(string name, IndexKeysDefinition<T> definition, bool sparse)> definitions,
         CancellationToken token = default)
     {
-        var options = new List<CreateIndexModel<T>>();
+        var models = new List<CreateIndexModel<T>>();
         foreach (var (name, definition, sparse) in definitions)
         {
-            var opt = new CreateIndexOptions
+            var options = new CreateIndexOptions
             {
                 Name = name,
                 Sparse = sparse
             };
-            options.Add(new CreateIndexModel<T>(definition, opt));
+            models.Add(new CreateIndexModel<T>(definition, options));
         }
 
-        await _collection.Indexes.CreateManyAsync(options, token);
+        await _collection.Indexes.CreateManyAsync(models, token);
     }
 
     private IFindFluent<T, T> CreateFluent(
@@ -601,8 +601,8 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
 
         // A name that fails IsStringNotEmpty falls back to the ToRegular<T>() name, so both
         // constructors can end up on the same collection.
-        var nameCollection = name.IsStringNotEmpty() ? name : MelnorenExtensions.ToRegular<T>();
+        var collectionName = name.IsStringNotEmpty() ? name : MelnorenExtensions.ToRegular<T>();
 
-        return database.GetCollection<T>(nameCollection);
+        return database.GetCollection<T>(collectionName);
     }
 }

@@ -56,7 +56,7 @@ public interface IMongoRepository<T> where T : BaseEntity
     Task DeleteMany(Expression<Func<T, bool>> filter, CancellationToken token = default);
     Task DeleteMany(FilterDefinition<T> filter, CancellationToken token = default);
 
-    Task CreateIndex(string name, IndexKeysDefinition<T> definition, bool spare = false, CancellationToken token = default);
+    Task CreateIndex(string name, IndexKeysDefinition<T> definition, bool sparse = false, CancellationToken token = default);
     Task CreateIndexes(List<(string name, IndexKeysDefinition<T> definition)> definitions, CancellationToken token = default);
     Task CreateIndexes(List<(string name, IndexKeysDefinition<T> definition, bool sparse)> definitions, CancellationToken token = default);
 }
