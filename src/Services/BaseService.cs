@@ -35,7 +35,7 @@ namespace Melnoren.Apis.Services
         {
             try
             {
-                return _accessor?.HttpContext?.User?.FindFirstValue("preferred_username") ?? string.Empty; ;
+                return _accessor?.HttpContext?.User?.FindFirstValue("preferred_username") ?? string.Empty;
             }
             catch
             {

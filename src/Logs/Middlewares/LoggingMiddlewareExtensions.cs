@@ -110,7 +110,7 @@ namespace Melnoren.Apis.Logs.Middlewares
             {
                 // A body that is not valid JSON, or any read failure, logs as an empty object
                 // rather than failing the request.
-                return JToken.FromObject(JToken.FromObject(new object()));
+                return JToken.FromObject(new object());
             }
         }
 

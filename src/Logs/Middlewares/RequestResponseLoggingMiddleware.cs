@@ -7,6 +7,7 @@
  */
 using System.Diagnostics;
 using Melnoren.Apis.Logs.Attributes;
+using Melnoren.Apis.Logs.Constants;
 using Melnoren.Commons.Exceptions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
@@ -35,7 +36,7 @@ internal class RequestResponseLoggingMiddleware
         var disabled = endpoint == null || endpoint.Metadata.Any(x => x is NoLogAttribute);
 
         // tracing purpose
-        context.Items["RequestTime"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffK");
+        context.Items["RequestTime"] = DateTime.Now.ToString(LogConstants.DATETIME_LOG_DEFAULT_FORMAT);
 
         if (!disabled)
         {
@@ -43,8 +44,6 @@ internal class RequestResponseLoggingMiddleware
         }
 
         var watch = Stopwatch.StartNew();
-
-        watch.Start();
 
         if (!disabled)
         {

@@ -1,3 +1,4 @@
+using Melnoren.Apis.Logs.Constants;
 using Newtonsoft.Json.Converters;
 
 namespace Melnoren.Apis.Logs.Providers.Converters;
@@ -6,8 +7,6 @@ internal class DateTimeConverter : IsoDateTimeConverter
 {
     public DateTimeConverter()
     {
-        // Same pattern as DATETIME_LOG_DEFAULT_FORMAT. Change both together to keep timestamps
-        // consistent.
-        DateTimeFormat = "yyyy-MM-ddTHH:mm:ss.fffK";
+        DateTimeFormat = LogConstants.DATETIME_LOG_DEFAULT_FORMAT;
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using Melnoren.Commons;
+using Melnoren.Apis.Logs.Constants;
 using Melnoren.Apis.Logs.Providers.Converters;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -24,7 +25,7 @@ internal class MelnorenTracing
     public DateTime Timestamp { get; init; } = DateTime.Now;
     
     [JsonProperty("@version")]
-    public string Version { get; init; } = "1";
+    public string Version { get; init; } = LogConstants.LOG_VERSION;
     
     [JsonProperty("thread_name")]
     public string ThreadName { get; init; } = Thread.CurrentThread.Name;
