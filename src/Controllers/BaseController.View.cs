@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using System.Threading;
 using Melnoren.Apis.Entities;
 using Melnoren.Apis.Models;
@@ -44,7 +45,7 @@ public abstract class BaseController<TEntity, TView, TFilter, TAction>: Melnoren
         // Lists only records whose status is "ACTIVE", ordered by name, with no paging, so the
         // whole active set is returned.
         var sort = _service.CreateSortExpression().Ascending(x => x.Name);
-        System.Linq.Expressions.Expression<Func<TEntity, bool>> filter = x => x.Status == "ACTIVE";
+        Expression<Func<TEntity, bool>> filter = x => x.Status == "ACTIVE";
         var entities = await _service.GetByExpression(filter, sort, token: token);
         return Ok(entities);
     }
@@ -113,7 +114,7 @@ public abstract class BaseController<TEntity, TView, TFilter, TAction>: Melnoren
 
         // The filter matches a freshly generated id, which no existing record has, so the upsert
         // in CreateAsync inserts a new document.
-        System.Linq.Expressions.Expression<Func<TEntity, bool>> filter = x => x.Id == ObjectId.GenerateNewId().ToString();
+        Expression<Func<TEntity, bool>> filter = x => x.Id == ObjectId.GenerateNewId().ToString();
         var definition = await GetAction(request);
         // Runs after GetAction so the default SetOnInsert status is added on top of the request's
         // own update.

@@ -1,10 +1,12 @@
 using Melnoren.Apis.Entities;
 using Melnoren.Apis.Services.Abstractions;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using System;
 using System.Collections.Generic;
+using System.Linq.Expressions;
 using System.Security.Claims;
 
 namespace Melnoren.Apis.Services.Mongo
@@ -16,10 +18,10 @@ namespace Melnoren.Apis.Services.Mongo
   internal class MongoUpdateExpression<T> : IUpdateExpression<T> where T : BaseEntity
   {
     private UpdateDefinition<T> _definition;
-    private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor _accessor;
+    private readonly IHttpContextAccessor _accessor;
     public MongoUpdateExpression(IServiceProvider provider)
     {
-      _accessor = provider.GetRequiredService<Microsoft.AspNetCore.Http.IHttpContextAccessor>();
+      _accessor = provider.GetRequiredService<IHttpContextAccessor>();
       // Every instance starts with audit fields: creation time and user are written only when an
       // upsert inserts, while last-change time and user are written on every update. DateTime.Now
       // is local server time, read when this instance is built, not when the update runs.
@@ -41,31 +43,31 @@ namespace Melnoren.Apis.Services.Mongo
       return this;
     }
 
-    public IUpdateExpression<T> Set<TField>(System.Linq.Expressions.Expression<Func<T, TField>> field, TField value)
+    public IUpdateExpression<T> Set<TField>(Expression<Func<T, TField>> field, TField value)
     {
       _definition = _definition.Set(field, value);
       return this;
     }
 
-    public IUpdateExpression<T> SetOnInsert<TField>(System.Linq.Expressions.Expression<Func<T, TField>> field, TField value)
+    public IUpdateExpression<T> SetOnInsert<TField>(Expression<Func<T, TField>> field, TField value)
     {
       _definition = _definition.SetOnInsert(field, value);
       return this;
     }
 
-    public IUpdateExpression<T> Inc<TField>(System.Linq.Expressions.Expression<Func<T, TField>> field, TField value)
+    public IUpdateExpression<T> Inc<TField>(Expression<Func<T, TField>> field, TField value)
     {
       _definition = _definition.Inc(field, value);
       return this;
     }
 
-    public IUpdateExpression<T> AddToSet<TField>(System.Linq.Expressions.Expression<Func<T, IEnumerable<TField>>> field, TField value)
+    public IUpdateExpression<T> AddToSet<TField>(Expression<Func<T, IEnumerable<TField>>> field, TField value)
     {
       _definition = _definition.AddToSet(field, value);
       return this;
     }
 
-    public IUpdateExpression<T> RemoveFromSet<TField>(System.Linq.Expressions.Expression<Func<T, IEnumerable<TField>>> field, TField value)
+    public IUpdateExpression<T> RemoveFromSet<TField>(Expression<Func<T, IEnumerable<TField>>> field, TField value)
     {
       // Uses Pull, which removes every element equal to the value.
       _definition = _definition.Pull(field, value);
