@@ -50,14 +50,14 @@ public static class ConvertsExtensions
         this string value,
         string media = null)
     {
-        return new StringContent(value, UTF8Encoding.UTF8, media);
+        return new StringContent(value, Encoding.UTF8, media);
     }
 
     public static HttpContent ToJsonHttpContent(this string value)
-        => new StringContent(value, UTF8Encoding.UTF8, "application/json");
+        => new StringContent(value, Encoding.UTF8, "application/json");
 
     public static HttpContent ToJsonHttpContent(this object value)
-        => new StringContent(JsonConvert.SerializeObject(value), UTF8Encoding.UTF8, "application/json");
+        => new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");
 
     public static async Task<MelnorenFile> ToMelnorenFileAsync(this IFormFile file)
     {

@@ -27,7 +27,7 @@ internal static class ElasticsearchExtensions
         if (elastic.IsConfigured)
         {
             services.AddSingleton(elastic);
-            services.AddSingleton<IElasticClient>(option =>
+            services.AddSingleton<IElasticClient>(provider =>
             {
                 // An address that is not an absolute URI makes new Uri throw. That happens on the
                 // first resolution of IElasticClient, not while services are being registered.

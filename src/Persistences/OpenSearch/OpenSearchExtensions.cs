@@ -27,7 +27,7 @@ internal static class OpenSearchExtensions
         if (opensearch.IsConfigured)
         {
             services.AddSingleton(opensearch);
-            services.AddSingleton<IOpenSearchClient>(option =>
+            services.AddSingleton<IOpenSearchClient>(provider =>
             {
                
                 // new Uri throws for a URL that is not absolute. Because this runs inside the

@@ -16,7 +16,7 @@ namespace Melnoren.Apis.Serializations.Json
         /// </summary>
         internal static JsonSerializerSettings GetMelnorenSerializerSettings()
         {
-            var settings = new JsonSerializerSettings
+            return new JsonSerializerSettings
             {
                 ContractResolver = new MelnorenContractResolver
                 {
@@ -28,14 +28,11 @@ namespace Melnoren.Apis.Serializations.Json
                     new JsonFormFileConverter()
                 }
             };
-
-            return settings;
         }
 
         public static void UseMelnorenJson(this MvcNewtonsoftJsonOptions options)
         {
-            var settings = options.SerializerSettings;
-            settings.UseMelnorenJson();
+            options.SerializerSettings.UseMelnorenJson();
             // Registers type converters so MVC model binding can read DateOnly and TimeOnly from
             // route and query strings. TypeDescriptor registration is process-wide, so calling
             // this more than once only re-adds the same attribute.

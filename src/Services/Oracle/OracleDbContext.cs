@@ -18,9 +18,9 @@ namespace Melnoren.Apis.Services.Oracle
             EntityConfigurationFactory entityConfigurationFactory = new EntityConfigurationFactory();
             foreach (var entityInfo in entityConfigurationFactory.GetEntityTypes())
             {
-                var tableName = entityInfo.Item1;
-                var entityType = entityInfo.Item2;
-                var hasKey = entityInfo.Item3;
+                var tableName = entityInfo.TableName;
+                var entityType = entityInfo.EntityType;
+                var hasKey = entityInfo.HasKey;
                 // EF Core needs a key to track changes, so a type without a [Key] property is
                 // mapped as keyless and can only be queried.
                 if (hasKey)

@@ -14,8 +14,6 @@ internal class MinioStorageProvider : IMinioStorageProvider
 
     public MinioStorageProvider(MinioOptions options)
     {
-        var access = options.Access;
-        var secret = options.Secret;
         // Path-style addressing puts the bucket in the URL path rather than the host name, so a
         // plain host:port endpoint works; the ssl setting picks HTTPS.
         var config = new AmazonS3Config
@@ -24,7 +22,7 @@ internal class MinioStorageProvider : IMinioStorageProvider
             ForcePathStyle = true
         };
 
-        _client = new AmazonS3Client(access, secret, config);
+        _client = new AmazonS3Client(options.Access, options.Secret, config);
     }
 
     public async Task DeleteAsync(string bucket, string name, string version = null)

@@ -18,15 +18,13 @@ namespace Melnoren.Apis.Storages.S3
         {
             _options = options;
 
-            var access = options.Access;
-            var secret = options.Secret;
             var config = new AmazonS3Config
             {
                 ServiceURL = options.Url,
                 ForcePathStyle = true
             };
 
-            _client = new AmazonS3Client(access, secret, config);
+            _client = new AmazonS3Client(options.Access, options.Secret, config);
         }
         public async Task DeleteAsync(string name, string? version = null)
         {
