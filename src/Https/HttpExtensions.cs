@@ -34,7 +34,7 @@ internal static class HttpExtensions
         // name.
         var maps = http
             .GetChildren()
-            .ToDictionary(_ => _.Key, _ => new HttpOptions(_))
+            .ToDictionary(section => section.Key, section => new HttpOptions(section))
             .ConfigureDefault(services);
 
         services.AddSingleton(maps);
@@ -47,16 +47,16 @@ internal static class HttpExtensions
             // stay in the registered dictionary.
             if (options.IsConfigured)
             {
-                services.AddHttpClient(name, _ =>
+                services.AddHttpClient(name, client =>
                     {
-                        _.BaseAddress = new Uri(options.Url);
+                        client.BaseAddress = new Uri(options.Url);
                     });
 
                 // The "-log" client uses MelnorenHttpHandler as its primary handler, while the
                 // plain client uses the default handler.
-                services.AddHttpClient($"{name}-log", _ =>
+                services.AddHttpClient($"{name}-log", client =>
                     {
-                        _.BaseAddress = new Uri(options.Url);
+                        client.BaseAddress = new Uri(options.Url);
                     })
                     .ConfigurePrimaryHttpMessageHandler<MelnorenHttpHandler>();
 

@@ -43,7 +43,7 @@ internal class KafkaConsumerBackgroundService : BackgroundService
         
         foreach ((var attribute, List<Type> consumers) in maps)
         {
-            List<MelnorenConsumer> values = new();
+            List<MelnorenConsumer> instances = new();
             
             foreach (var consumerType in consumers)
             {
@@ -52,17 +52,17 @@ internal class KafkaConsumerBackgroundService : BackgroundService
                 // silently.
                 if (ActivatorUtilities.GetServiceOrCreateInstance(_provider, consumerType) is MelnorenConsumer consumer)
                 {
-                    values.Add(consumer);
+                    instances.Add(consumer);
                 }
             }
 
             // Example: two classes both marked with topic "orders" and group "billing" share one
             // map entry, so they get one handler and one client.
-            var instance = new KafkaConsumerHandler(scope.ServiceProvider, _options, attribute, values);
+            var handler = new KafkaConsumerHandler(scope.ServiceProvider, _options, attribute, instances);
             
-            var value = _handlers.GetOrAdd(attribute, instance);
+            var runtime = _handlers.GetOrAdd(attribute, handler);
 
-            tasks.Add(value.Start(stoppingToken));
+            tasks.Add(runtime.Start(stoppingToken));
         }
 
         await Task.WhenAll(tasks);
