@@ -69,7 +69,7 @@ public class MongoService<TEntity, TView> : MongoService<TEntity>, IBaseService<
 
         // The default sort must come from this provider's own sort type; any other ISortExpression
         // implementation throws instead of being silently ignored.
-        var sortExpression = CreateSortExpression() as MongoSortExpression<TEntity> ?? throw new CaughtableException("");
+        var sortExpression = CreateSortExpression() as MongoSortExpression<TEntity> ?? throw new CaughtableException(MSG_SORT);
 
         var aggregate = CreateEntityAggregate(GetFilterExpression(value), sortExpression.GetSortDefinition());
 
@@ -85,7 +85,7 @@ public class MongoService<TEntity, TView> : MongoService<TEntity>, IBaseService<
             sort = CreateSortExpression();
         }
 
-        var sortExpression = sort as MongoSortExpression<TEntity> ?? throw new CaughtableException("");
+        var sortExpression = sort as MongoSortExpression<TEntity> ?? throw new CaughtableException(MSG_SORT);
 
         var aggregate = CreateEntityAggregate(filter, sortExpression.GetSortDefinition());
 
@@ -100,7 +100,7 @@ public class MongoService<TEntity, TView> : MongoService<TEntity>, IBaseService<
             sort = CreateSortExpression();
         }
 
-        var sortExpression = sort as MongoSortExpression<TEntity> ?? throw new CaughtableException("");
+        var sortExpression = sort as MongoSortExpression<TEntity> ?? throw new CaughtableException(MSG_SORT);
 
         var aggregate = CreateEntityAggregate(filter, sortExpression.GetSortDefinition());
 
@@ -125,7 +125,7 @@ public class MongoService<TEntity, TView> : MongoService<TEntity>, IBaseService<
             sort = CreateSortExpression();
         }
 
-        var sortExpression = sort as MongoSortExpression<TEntity> ?? throw new CaughtableException("");
+        var sortExpression = sort as MongoSortExpression<TEntity> ?? throw new CaughtableException(MSG_SORT);
 
         // Search text is reduced to the same accent-free normalized form before matching, so both
         // the code prefix and the name substring compare against that form; empty or null text
@@ -165,7 +165,7 @@ public class MongoService<TEntity, TView> : MongoService<TEntity>, IBaseService<
             sort = CreateSortExpression();
         }
 
-        var sortExpression = sort as MongoSortExpression<TEntity> ?? throw new CaughtableException("");
+        var sortExpression = sort as MongoSortExpression<TEntity> ?? throw new CaughtableException(MSG_SORT);
 
         var aggregate = CreateEntityAggregate(filter, sortExpression.GetSortDefinition());
 
@@ -191,7 +191,7 @@ public class MongoService<TEntity, TView> : MongoService<TEntity>, IBaseService<
             sort = CreateSortExpression();
         }
 
-        var sortExpression = sort as MongoSortExpression<TEntity> ?? throw new CaughtableException("");
+        var sortExpression = sort as MongoSortExpression<TEntity> ?? throw new CaughtableException(MSG_SORT);
 
         // Position is 1-based, so position 1 skips nothing and returns the first match after
         // sorting.
